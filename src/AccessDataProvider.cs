@@ -273,6 +273,28 @@ namespace BRAROZO.Updates.Client
             }
         }
 
+        /// <summary>
+        /// DateTime.MinValue is returned for no row, a closed connection or a NULL value, as
+        /// ReadDBDate does for DBNull.
+        /// </summary>
+        public static DateTime SelectDateTime(ref OleDbConnection connection, string selectSql)
+        {
+            object value = SelectObject(ref connection, selectSql);
+
+            if (value == null)
+            {
+                return DateTime.MinValue;
+            }
+            else if (value == DBNull.Value)
+            {
+                return DateTime.MinValue;
+            }
+            else
+            {
+                return Convert.ToDateTime(value);
+            }
+        }
+
         public static object SelectObject(ref OleDbConnection connection, string selectSql)
         {
             object retVal = null;

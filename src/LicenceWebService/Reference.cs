@@ -151,6 +151,10 @@ namespace BRAROZO.Updates.Client.LicenceWebService {
     
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.0.30319.18408")]
+    public delegate void GetContractExpiryDateCompletedEventHandler(object sender, GetContractExpiryDateCompletedEventArgs e);
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.0.30319.18408")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class GetContractExpiryDateCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
@@ -170,6 +174,10 @@ namespace BRAROZO.Updates.Client.LicenceWebService {
             }
         }
     }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.0.30319.18408")]
+    public delegate void SetContractExpiryDateCompletedEventHandler(object sender, SetContractExpiryDateCompletedEventArgs e);
     
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.0.30319.18408")]

@@ -1,0 +1,80 @@
+/*
+ * A product's licence read from, and saved to, its Access data through the Jet stand-in:
+ * payemaster's Central.dat (program's folder), earnie32's E32-sys.mdb (product's folder).
+ */
+using System;
+using System.IO;
+using Mono.Data.Sqlite;
+using Xunit;
+
+namespace BRAROZO.Updates.Client.Tests
+{
+    [Collection("Program folder")]
+    public class LicenceDataTests
+    {
+        private static void CreateDatabase(string file, string sql)
+        {
+            using (SqliteConnection connection = new SqliteConnection("Data Source=" + file))
+            {
+                connection.Open();
+                using (SqliteCommand command = new SqliteCommand(sql, connection))
+                {
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
+
+        [Fact]
+        public void PayeMasterLicenceIsReadAndSavedInCentralDat()
+        {
+            string file = Functions.GetCurrentFolder(true) + "Central.dat";
+            Assert.False(File.Exists(file));
+            try
+            {
+                CreateDatabase(file,
+                    "CREATE TABLE Products (ProductID INTEGER, ProductDescription TEXT);" +
+                    "INSERT INTO Products VALUES (1, 'Other'), (2, 'PAYE-Master');" +
+                    "CREATE TABLE LicenceDetails (ProductID INTEGER, ContractNumber TEXT, ExpiryDate DATETIME, CompanyName TEXT," +
+                    " AuthorisationCode TEXT, Limit1 TEXT, Limit2 INTEGER, Limit3 INTEGER, KeyCode TEXT);" +
+                    "INSERT INTO LicenceDetails (ProductID, ContractNumber, ExpiryDate) VALUES" +
+                    " (1, 'OTHER-1', '2040-01-01 00:00:00'), (2, 'PM-12345', '2031-03-31 00:00:00');");
+                using (Settings settings = new Settings())
+                {
+                    UpdateConfig config = settings.Load("productName", "payemaster");
+                    Assert.Equal("PM-12345", Functions.ReadSerialNo(ref config));
+                    Assert.Equal(new DateTime(2031, 3, 31), Functions.ReadExpiryDate(ref config));
+
+                    Functions.SaveLicenseDetails(ref config, "04/30/2032|Company Ltd|PM-67890|AUTH|12|0|1|KEY");
+                    Assert.Equal("PM-67890", Functions.ReadSerialNo(ref config));
+                    Assert.Equal(new DateTime(2032, 4, 30), Functions.ReadExpiryDate(ref config));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void Earnie32LicenceIsReadAndSavedInE32Sys()
+        {
+            using (TempFolder temp = new TempFolder())
+            using (Settings settings = new Settings())
+            {
+                CreateDatabase(temp.Path + "E32-sys.mdb",
+                    "CREATE TABLE Licensee (LicenceCode TEXT, UserFullName TEXT, MaxOperators INTEGER, MaxCompanies INTEGER," +
+                    " MaxAdjustments INTEGER, MaxEmployees INTEGER, ExecutiveModule BOOLEAN, EducationModule BOOLEAN," +
+                    " AbsenceModule BOOLEAN, HistoryModule BOOLEAN, CostingModule BOOLEAN, P11dModule BOOLEAN, PersModule BOOLEAN," +
+                    " PIModule BOOLEAN, BureauModule BOOLEAN, IASIntegrationModule BOOLEAN, AEModule BOOLEAN," +
+                    " ExpiryDate DATETIME, WarningDate DATETIME);" +
+                    "INSERT INTO Licensee (LicenceCode, ExpiryDate) VALUES ('E32-OLD', '2020-01-01 00:00:00'), ('E32-NEW', '2030-06-30 00:00:00'), ('E32-MID', '2025-01-01 00:00:00');");
+                UpdateConfig config = settings.Load("productName", "earnie32", "applicationPath", temp.Path);
+                Assert.Equal("E32-NEW", Functions.ReadSerialNo(ref config));
+                Assert.Equal(DateTime.Today.AddYears(1), Functions.ReadExpiryDate(ref config).Date);
+
+                Functions.SaveLicenseDetails(ref config, "06/30/2033|O'Neil Ltd|E32-SAVED|5|2|0|100|1|0|1|0|1|0|1|0|1|0|1");
+                Assert.Equal("E32-SAVED", Functions.ReadSerialNo(ref config));
+            }
+        }
+    }
+}
