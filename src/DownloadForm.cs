@@ -120,7 +120,9 @@ namespace BRAROZO.Updates.Client
         private void DownloadForm_Resize(object sender, System.EventArgs e)
         {
             // Minimising hides both the window and its taskbar button, leaving only the tray icon.
-            // nfiStatus_DoubleClick is the way back.
+            // nfiStatus_DoubleClick is the way back. A resize while the designer code lays the
+            // form out, before it has a window, must not show it.
+            if (!this.IsHandleCreated) return;
             this.Visible = (this.WindowState != FormWindowState.Minimized);
             this.ShowInTaskbar = (this.WindowState != FormWindowState.Minimized);
         }
@@ -456,8 +458,9 @@ namespace BRAROZO.Updates.Client
                         break;
                 }
 
-                //Let windows refresh the form
-                Application.DoEvents();
+                //Let windows refresh the form (not after a poll that closed it: pumping messages
+                //then would swallow the one that ends the form's message loop)
+                if (!this.IsDisposed) Application.DoEvents();
                 // Any exception anywhere above is swallowed, so a failed refresh leaves the
                 // previous display and the timer keeps polling.
                 icon = null;
