@@ -12,7 +12,14 @@ namespace BRAROZO.Updates.Client.Tests
     [Collection("Program folder")]
     public class LicenceDataTests
     {
-        private static void CreateDatabase(string file, string sql)
+        public const string Licensee =
+                    "CREATE TABLE Licensee (LicenceCode TEXT, UserFullName TEXT, MaxOperators INTEGER, MaxCompanies INTEGER," +
+                    " MaxAdjustments INTEGER, MaxEmployees INTEGER, ExecutiveModule BOOLEAN, EducationModule BOOLEAN," +
+                    " AbsenceModule BOOLEAN, HistoryModule BOOLEAN, CostingModule BOOLEAN, P11dModule BOOLEAN, PersModule BOOLEAN," +
+                    " PIModule BOOLEAN, BureauModule BOOLEAN, IASIntegrationModule BOOLEAN, AEModule BOOLEAN," +
+                    " ExpiryDate DATETIME, WarningDate DATETIME);";
+
+        internal static void CreateDatabase(string file, string sql)
         {
             using (SqliteConnection connection = new SqliteConnection("Data Source=" + file))
             {
@@ -61,12 +68,7 @@ namespace BRAROZO.Updates.Client.Tests
             using (TempFolder temp = new TempFolder())
             using (Settings settings = new Settings())
             {
-                CreateDatabase(temp.Path + "E32-sys.mdb",
-                    "CREATE TABLE Licensee (LicenceCode TEXT, UserFullName TEXT, MaxOperators INTEGER, MaxCompanies INTEGER," +
-                    " MaxAdjustments INTEGER, MaxEmployees INTEGER, ExecutiveModule BOOLEAN, EducationModule BOOLEAN," +
-                    " AbsenceModule BOOLEAN, HistoryModule BOOLEAN, CostingModule BOOLEAN, P11dModule BOOLEAN, PersModule BOOLEAN," +
-                    " PIModule BOOLEAN, BureauModule BOOLEAN, IASIntegrationModule BOOLEAN, AEModule BOOLEAN," +
-                    " ExpiryDate DATETIME, WarningDate DATETIME);" +
+                CreateDatabase(temp.Path + "E32-sys.mdb", Licensee +
                     "INSERT INTO Licensee (LicenceCode, ExpiryDate) VALUES ('E32-OLD', '2020-01-01 00:00:00'), ('E32-NEW', '2030-06-30 00:00:00'), ('E32-MID', '2025-01-01 00:00:00');");
                 UpdateConfig config = settings.Load("productName", "earnie32", "applicationPath", temp.Path);
                 Assert.Equal("E32-NEW", Functions.ReadSerialNo(ref config));
