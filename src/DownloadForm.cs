@@ -437,7 +437,9 @@ namespace BRAROZO.Updates.Client
                         errorDialog.ShowDialog();
                         errorDialog.Dispose();
                         errorDialog = null;
-                        
+                        // As in FinishDownload, the tray icon is removed before the form closes.
+                        nfiStatus.Dispose();
+
                         _allowClose = true;
                         this.Close();
                         break;

@@ -146,6 +146,10 @@ namespace BRAROZO.Updates.Client
             {
                 return BitsJobState.CANCELLED;
             }
+            else if (GetState(BitsJobState.ERROR, false))
+            {
+                return BitsJobState.ERROR;
+            }
             else
             {
                 return BitsJobState.TRANSIENT_ERROR;

@@ -338,6 +338,7 @@ namespace BRAROZO.Updates.Client
                         Log.LogEvent("Rolling back file " + bfFile + " to " + ifFile);
                         if (config.Debug)
                             Progress.Message = "Rolling back files..." + Environment.NewLine + bfFile;
+                        DeleteFile(ref config, ifFile);
                         File.Move(bfFile, ifFile);
                         Functions.Wait();
 

@@ -360,6 +360,9 @@ namespace BRAROZO.Updates.Client
                         // process was started.
                         config.IsElevated = Functions.IsUACEnabled();
                         UpdateCollection rupdates = new UpdateCollection(ref config);
+                        // A loaded record marks no file as backed up, so every file is marked and
+                        // each one with a backup of the current version is moved back.
+                        rupdates.BackupComplete = true;
                         Installer rinstaller = new Installer();
                         rinstaller.RollBackFiles(ref config, ref rupdates);
                         rinstaller= null;

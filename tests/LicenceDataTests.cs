@@ -1,6 +1,9 @@
 /*
  * A product's licence read from, and saved to, its Access data through the Jet stand-in:
- * payemaster's Central.dat (program's folder), earnie32's E32-sys.mdb (product's folder).
+ * payemaster's Central.dat (program's folder), E32-sys.mdb (product's folder) for earnie32,
+ * payrollbusiness (with bureaupayroll and payrollaccountants) and payrollprofessional; gppayroll
+ * and unknown products have none. Licence details that are short of fields or carry a bad date
+ * leave the data as it was.
  */
 using System;
 using System.IO;
@@ -76,6 +79,104 @@ namespace BRAROZO.Updates.Client.Tests
 
                 Functions.SaveLicenseDetails(ref config, "06/30/2033|O'Neil Ltd|E32-SAVED|5|2|0|100|1|0|1|0|1|0|1|0|1|0|1");
                 Assert.Equal("E32-SAVED", Functions.ReadSerialNo(ref config));
+            }
+        }
+
+        /// <summary>
+        /// The first Licensee row of the database as "code|expiry|warning date".
+        /// </summary>
+        private static string Licence(string file)
+        {
+            using (SqliteConnection connection = new SqliteConnection("Data Source=" + file))
+            {
+                connection.Open();
+                using (SqliteCommand command = new SqliteCommand("SELECT LicenceCode, ExpiryDate, WarningDate FROM Licensee", connection))
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    reader.Read();
+                    return reader.GetString(0) + "|" + reader.GetDateTime(1).ToString("yyyy-MM-dd") + "|" + reader.GetDateTime(2).ToString("yyyy-MM-dd");
+                }
+            }
+        }
+
+        private const string OneLicence = "INSERT INTO Licensee (LicenceCode, ExpiryDate, WarningDate) VALUES ('PB-1', '2029-12-31 00:00:00', '2029-11-30 00:00:00');";
+        private const string Details = "06/30/2033|Name Ltd|PB-2|5|2|0|100|1|0|1|0|1|0|1|0|1|0|1";
+
+        [Fact]
+        public void PayrollBusinessLicenceIsReadAndSavedWithAWarningDateAMonthAhead()
+        {
+            using (TempFolder temp = new TempFolder())
+            using (Settings settings = new Settings())
+            {
+                CreateDatabase(temp.Path + "E32-sys.mdb", Licensee + OneLicence);
+                UpdateConfig config = settings.Load("productName", "payrollbusiness", "applicationPath", temp.Path);
+                Assert.Equal("PB-1", Functions.ReadSerialNo(ref config));
+                Assert.Equal(new DateTime(2029, 12, 31), Functions.ReadExpiryDate(ref config));
+                foreach (string sharing in new[] { "bureaupayroll", "payrollaccountants" })
+                {
+                    UpdateConfig shared = settings.Load("productName", sharing);
+                    Assert.Equal(new DateTime(2029, 12, 31), Functions.ReadExpiryDate(ref shared));
+                }
+
+                Functions.SaveLicenseDetails(ref config, Details);
+                Assert.Equal("PB-2|2033-06-30|2033-05-30", Licence(temp.Path + "E32-sys.mdb"));
+
+                // the same expiry again keeps the warning date the product may have moved
+                CreateDatabase(temp.Path + "E32-sys.mdb", "UPDATE Licensee SET WarningDate = '2033-06-01 00:00:00';");
+                Functions.SaveLicenseDetails(ref config, Details.Replace("PB-2", "PB-3"));
+                Assert.Equal("PB-3|2033-06-30|2033-06-01", Licence(temp.Path + "E32-sys.mdb"));
+            }
+        }
+
+        [Fact]
+        public void PayrollProfessionalLicenceIsSavedWithItsExpiryAsWarningDate()
+        {
+            using (TempFolder temp = new TempFolder())
+            using (Settings settings = new Settings())
+            {
+                CreateDatabase(temp.Path + "E32-sys.mdb", Licensee + OneLicence);
+                UpdateConfig config = settings.Load("productName", "payrollprofessional", "applicationPath", temp.Path);
+                Assert.Equal("PB-1", Functions.ReadSerialNo(ref config));
+                Assert.Equal(DateTime.Today.AddYears(1), Functions.ReadExpiryDate(ref config).Date);
+
+                Functions.SaveLicenseDetails(ref config, Details);
+                Assert.Equal("PB-2|2033-06-30|2033-06-30", Licence(temp.Path + "E32-sys.mdb"));
+            }
+        }
+
+        [Theory]
+        [InlineData("earnie32")]
+        [InlineData("payrollbusiness")]
+        [InlineData("payrollprofessional")]
+        public void LicenceDetailsShortOfFieldsOrWithABadDateLeaveTheDataUnchanged(string product)
+        {
+            using (TempFolder temp = new TempFolder())
+            using (Settings settings = new Settings())
+            {
+                CreateDatabase(temp.Path + "E32-sys.mdb", Licensee + OneLicence);
+                UpdateConfig config = settings.Load("productName", product, "applicationPath", temp.Path);
+
+                Functions.SaveLicenseDetails(ref config, "06/30/2033|Name Ltd|PB-2|5|2|0|100|1|0|1|0|1|0|1|0|1|0");
+                Functions.SaveLicenseDetails(ref config, Details.Replace("06/30/2033", "30th of Juny"));
+                Assert.Equal("PB-1|2029-12-31|2029-11-30", Licence(temp.Path + "E32-sys.mdb"));
+            }
+        }
+
+        [Theory]
+        [InlineData("gppayroll")]
+        [InlineData("otherpayroll")]
+        public void ProductsWithoutLicenceDataReadNoSerialNumberAndAnExpiredLicence(string product)
+        {
+            using (TempFolder temp = new TempFolder())
+            using (Settings settings = new Settings())
+            {
+                CreateDatabase(temp.Path + "E32-sys.mdb", Licensee + OneLicence);
+                UpdateConfig config = settings.Load("productName", product, "applicationPath", temp.Path);
+                Assert.Equal("", Functions.ReadSerialNo(ref config));
+                Assert.Equal(DateTime.Today.AddDays(-1), Functions.ReadExpiryDate(ref config).Date);
+
+                Functions.SaveLicenseDetails(ref config, Details);
+                Assert.Equal("PB-1|2029-12-31|2029-11-30", Licence(temp.Path + "E32-sys.mdb"));
             }
         }
     }

@@ -29,7 +29,8 @@ namespace BRAROZO.Updates.Client.Tests
         public static readonly List<string> Seen = new List<string>();
 
         /// <summary>
-        /// Runs Program.Main with args; answers pairs are (text in the window, button to click).
+        /// Runs Program.Main with args; answers pairs are (text in the window, button to click or
+        /// box to tick).
         /// A window that no key matches is closed, and recorded, so a test never hangs on it.
         /// </summary>
         public static int Main(string[] answers, params string[] args)
@@ -86,6 +87,11 @@ namespace BRAROZO.Updates.Client.Tests
                 {
                     if (text.IndexOf(answers[i], StringComparison.OrdinalIgnoreCase) >= 0)
                     {
+                        // A box named instead of a button is ticked, and the answers go on
+                        foreach (CheckBox box in AllControls(form).OfType<CheckBox>().Where(b => b.Visible && b.Text == answers[i + 1]))
+                        {
+                            box.Checked = true;
+                        }
                         Button button = AllControls(form).OfType<Button>().FirstOrDefault(b => b.Visible && b.Text.Replace("&", "") == answers[i + 1]);
                         if (button != null)
                         {

@@ -1,0 +1,251 @@
+/*
+ * The install jobs run as the user starts them, against the web-service stand-in: the update that
+ * the manual check downloaded is installed by "install N" and by the plain start, an install that
+ * stopped part way is undone by "rollback", an install whose file cannot be written is rolled back,
+ * and an update holding the updater's own file goes through "Auto Update Updater.exe update" and
+ * "Auto Update.exe install Y", each in its own process.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace BRAROZO.Updates.Client.Tests
+{
+    [Collection("Program folder")]
+    public class InstallJobTests
+    {
+        private static readonly string _folder = ProgramRun.Folder;
+        private static readonly string _messages = _folder + "downloads/messages.xml";
+
+        /// <summary>
+        /// The old release notes and the product stand-in in place, then the newest update of the
+        /// service's data downloaded by the manual check.
+        /// </summary>
+        private static UpdateConfig Download(Settings settings, TempFolder product, Services services)
+        {
+            UpdateConfig config = UpdateJobTests.Earnie32(settings, product, services);
+            File.Copy(_folder + "Payroll.exe", product.Path + "Payroll.exe");
+            File.WriteAllText(_folder + "ReleaseNotes.txt", "old notes");
+            ProgramRun.Main(new[] { "is available", "Yes", "download complete", "OK" }, "manual");
+            Assert.Contains("download complete", string.Join("|", ProgramRun.Seen));
+            return config;
+        }
+
+        /// <summary>
+        /// Removes what the installs put in the program folder, and puts the messages file back.
+        /// </summary>
+        private static void Clean(string messages)
+        {
+            foreach (string name in new[] { "ReleaseNotes.txt", "ReleaseNotes.txt.1.0.0.0", "TaxTables.dat", "Payroll.lnk",
+                "Auto Update.exe.1.0.0.0", "Auto Update Updater.exe.1.2.0.0" })
+            {
+                if (Directory.Exists(_folder + name))
+                {
+                    Directory.Delete(_folder + name);
+                }
+                File.Delete(_folder + name);
+            }
+            File.WriteAllText(_messages, messages);
+        }
+
+        /// <summary>
+        /// The product stand-in's record of its starts, once it has written it.
+        /// </summary>
+        private static string Started(TempFolder product)
+        {
+            for (int i = 0; i < 100 && !File.Exists(product.Path + "started.log"); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return File.Exists(product.Path + "started.log") ? File.ReadAllText(product.Path + "started.log") : "";
+        }
+
+        [Fact]
+        public void InstallCommandInstallsTheDownloadedUpdate()
+        {
+            string messages = File.ReadAllText(_messages);
+            using (Settings settings = new Settings())
+            using (TempFolder product = new TempFolder())
+            using (Services services = new Services(Services.SampleData))
+            {
+                try
+                {
+                    Download(settings, product, services);
+                    ProgramRun.Main(new[] { "update complete", "OK" }, "install", "N", "Auto Update", "user");
+
+                    Assert.Contains("You are now on version 1.1.0.0", string.Join("|", ProgramRun.Seen));
+                    Assert.Equal("old notes", File.ReadAllText(_folder + "ReleaseNotes.txt.1.0.0.0"));
+                    Assert.Equal(File.ReadAllText(Services.SampleData + "/updates/earnie32/1.1.0.0/ReleaseNotes.txt"), File.ReadAllText(_folder + "ReleaseNotes.txt"));
+                    Assert.StartsWith("TaxYear=", File.ReadAllText(_folder + "TaxTables.dat"));
+                    Assert.Contains("Path=" + Functions.GetCurrentFolder(false) + "\\Payroll.exe", File.ReadAllText(_folder + "Payroll.lnk"));
+                    Assert.Equal("1.1.0.0", new UpdateConfig().Version);
+                    Assert.StartsWith("Payroll.exe", Started(product));
+                }
+                finally
+                {
+                    Clean(messages);
+                }
+            }
+        }
+
+        [Fact]
+        public void PlainStartInstallsTheDownloadedUpdateOnceTheTermsAreAccepted()
+        {
+            string messages = File.ReadAllText(_messages);
+            using (Settings settings = new Settings())
+            using (TempFolder product = new TempFolder())
+            using (Services services = new Services(Services.SampleData))
+            {
+                try
+                {
+                    Download(settings, product, services);
+                    ProgramRun.Main(new[] { "New tax year", "OK", "ready for installation", "Yes", "Terms and Conditions", "Accept", "update complete", "OK" });
+
+                    string seen = string.Join("|", ProgramRun.Seen);
+                    Assert.Contains("Payroll 1.1.0.0 - Terms and Conditions", seen);
+                    Assert.Contains("You are now on version 1.1.0.0", seen);
+                    Assert.Equal("old notes", File.ReadAllText(_folder + "ReleaseNotes.txt.1.0.0.0"));
+                    Assert.Equal("1.1.0.0", new UpdateConfig().Version);
+                    Assert.StartsWith("Payroll.exe", Started(product));
+                }
+                finally
+                {
+                    Clean(messages);
+                }
+            }
+        }
+
+        [Fact]
+        public void RollbackMovesTheBackedUpFilesBack()
+        {
+            string messages = File.ReadAllText(_messages);
+            using (Settings settings = new Settings())
+            using (TempFolder product = new TempFolder())
+            using (Services services = new Services(Services.SampleData))
+            {
+                try
+                {
+                    UpdateConfig config = Download(settings, product, services);
+                    // An install that stopped once it had backed up the files
+                    UpdateCollection updates = new UpdateCollection(ref config);
+                    Assert.True(new Installer().BackupFiles(ref config, ref updates));
+                    Assert.False(File.Exists(_folder + "ReleaseNotes.txt"));
+
+                    ProgramRun.Main(new string[0], "rollback");
+
+                    Assert.Equal("old notes", File.ReadAllText(_folder + "ReleaseNotes.txt"));
+                    Assert.False(File.Exists(_folder + "ReleaseNotes.txt.1.0.0.0"));
+                }
+                finally
+                {
+                    Clean(messages);
+                }
+            }
+        }
+
+        [Fact]
+        public void InstallWhoseFileCannotBeWrittenIsRolledBack()
+        {
+            string messages = File.ReadAllText(_messages);
+            using (Settings settings = new Settings())
+            using (TempFolder product = new TempFolder())
+            using (Services services = new Services(Services.SampleData))
+            {
+                try
+                {
+                    Download(settings, product, services);
+                    // A folder where the tax tables file goes: the file cannot be written
+                    Directory.CreateDirectory(_folder + "TaxTables.dat");
+                    ProgramRun.Main(new[] { "Update installation failed", "OK" }, "install", "N", "Auto Update", "user");
+
+                    string seen = string.Join("|", ProgramRun.Seen);
+                    Assert.Contains("Install failed", seen);
+                    Assert.DoesNotContain("Rollback failed", seen);
+                    Assert.Equal("old notes", File.ReadAllText(_folder + "ReleaseNotes.txt"));
+                    Assert.False(File.Exists(_folder + "ReleaseNotes.txt.1.0.0.0"));
+                    Assert.Equal("1.0.0.0", new UpdateConfig().Version);
+                    Assert.StartsWith("Payroll.exe", Started(product));
+                }
+                finally
+                {
+                    Clean(messages);
+                }
+            }
+        }
+
+        [Fact]
+        public void SelfUpdateRunsTheUpdaterThenInstallYWhichRefreshesTheUpdater()
+        {
+            string messages = File.ReadAllText(_messages);
+            using (Settings settings = new Settings())
+            using (TempFolder product = new TempFolder())
+            using (TempFolder data = new TempFolder())
+            {
+                // The sample data with a newer version that holds the updater's own file (the same
+                // bytes, so the program folder keeps a working program)
+                foreach (string file in Directory.GetFiles(Services.SampleData, "*", SearchOption.AllDirectories))
+                {
+                    string copy = data.Path + file.Substring(Services.SampleData.Length + 1);
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    File.Copy(file, copy);
+                }
+                string update = data.Path + "updates/earnie32/1.2.0.0/";
+                Directory.CreateDirectory(update);
+                File.Copy(_folder + "Auto Update.exe", update + "Auto Update.exe");
+                File.WriteAllText(update + "ReleaseNotes.txt", "Version 1.2.0.0");
+                File.WriteAllText(update + "update.xml", "<update updatetype=\"0\"><file name=\"[appDir]\\Auto Update.exe\" url=\"Auto Update.exe\" />" +
+                    "<file name=\"[appDir]\\ReleaseNotes.txt\" url=\"ReleaseNotes.txt\" /></update>");
+                using (Services services = new Services(data.Path))
+                {
+                    try
+                    {
+                        Download(settings, product, services);
+                        ProgramRun.Main(new[] { "New tax year", "OK", "ready for installation", "Yes", "Terms and Conditions", "Accept" });
+                        // "install Y" runs in its own process: its "update complete" box is
+                        // answered on the display, until its entries are in the log
+                        for (int i = 0; i < 120 && !ProgramRun.Log().Contains("Install command line parameter found"); i++)
+                        {
+                            PressEnter("Update Software");
+                            Thread.Sleep(500);
+                        }
+
+                        string log = ProgramRun.Log();
+                        Assert.Contains("Self update required", log);
+                        Assert.Contains("Update command line parameter found", log);
+                        Assert.Contains("install Y", log);
+                        Assert.Contains("Updating updater", log);
+                        Assert.True(File.Exists(_folder + "Auto Update.exe.1.0.0.0"));
+                        Assert.True(File.Exists(_folder + "Auto Update Updater.exe.1.2.0.0"));
+                        Assert.Equal("Version 1.2.0.0", File.ReadAllText(_folder + "ReleaseNotes.txt"));
+                        Assert.Equal("1.2.0.0", new UpdateConfig().Version);
+                        Assert.StartsWith("Payroll.exe", Started(product));
+                    }
+                    finally
+                    {
+                        Clean(messages);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends Enter to the windows of another process with this caption (xdotool).
+        /// </summary>
+        private static void PressEnter(string caption)
+        {
+            using (Process search = Process.Start(new ProcessStartInfo("xdotool", "search --name \"" + caption + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                foreach (string window in search.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    using (Process key = Process.Start(new ProcessStartInfo("xdotool", "key --window " + window + " Return") { UseShellExecute = false, RedirectStandardError = true }))
+                    {
+                        key.WaitForExit();
+                    }
+                }
+                search.WaitForExit();
+            }
+        }
+    }
+}
