@@ -159,27 +159,31 @@ namespace BRAROZO.Updates.Client
 
         public void SetIcon(MessageBoxIcon icon)
         {
+            picIcon.Image = IconImage(icon);
+        }
+
+        /// <summary>
+        /// The picture shown for a message box icon; MessageFormRichText shows the same ones.
+        /// </summary>
+        internal static Image IconImage(MessageBoxIcon icon)
+        {
             switch (icon)
             {
                 case MessageBoxIcon.Error: // same as stop
                     {
-                        picIcon.Image = SystemIcons.Error.ToBitmap();
-                        break;
+                        return SystemIcons.Error.ToBitmap();
                     }
                 case MessageBoxIcon.Warning: // same as exclamation
                     {
-                        picIcon.Image = SystemIcons.Exclamation.ToBitmap();
-                        break;
+                        return SystemIcons.Exclamation.ToBitmap();
                     }
                 case MessageBoxIcon.Question:
                     {
-                        picIcon.Image = SystemIcons.Question.ToBitmap();
-                        break;
+                        return SystemIcons.Question.ToBitmap();
                     }
                 default: // ends up just showing info
                     {
-                        picIcon.Image = SystemIcons.Information.ToBitmap();
-                        break;
+                        return SystemIcons.Information.ToBitmap();
                     }
             }
         }

@@ -87,29 +87,7 @@ namespace BRAROZO.Updates.Client
                 icon = MessageBoxIcon.Information;
             }
 
-            switch (icon)
-            {
-                case MessageBoxIcon.Error: // same as stop and hand
-                    {
-                        picIcon.Image = SystemIcons.Error.ToBitmap();
-                        break;
-                    }
-                case MessageBoxIcon.Warning: // same as exclamation
-                    {
-                        picIcon.Image = SystemIcons.Exclamation.ToBitmap();
-                        break;
-                    }
-                case MessageBoxIcon.Question:
-                    {
-                        picIcon.Image = SystemIcons.Question.ToBitmap();
-                        break;
-                    }
-                default: // ends up just showing info
-                    {
-                        picIcon.Image = SystemIcons.Information.ToBitmap();
-                        break;
-                    }
-            }
+            picIcon.Image = MessageForm.IconImage(icon);
         }
 
         private void lnkUrl_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
