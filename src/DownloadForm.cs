@@ -255,6 +255,8 @@ namespace BRAROZO.Updates.Client
                     // UpdateProgress still goes through the closing handler's check. The Close
                     // below is the one that ends the form.
                     UpdateProgress();
+                    // As in FinishDownload, the tray icon is removed before the form closes.
+                    nfiStatus.Dispose();
                     _allowClose = true;
                     this.Close();
                 }
@@ -578,6 +580,7 @@ namespace BRAROZO.Updates.Client
                         // form closes even if pausing fails. The catch below only reports errors
                         // raised by Close.
                         StopDownload();
+                        nfiStatus.Dispose();
                         _allowClose = true;
                         this.Close();
                     }

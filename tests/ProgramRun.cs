@@ -180,4 +180,63 @@ namespace BRAROZO.Updates.Client.Tests
             _process.WaitForExit();
         }
     }
+
+    /// <summary>
+    /// An http server on a free localhost port that answers every request with a large file and
+    /// sends it slowly, so a download from it stays in progress until it is stopped.
+    /// </summary>
+    internal sealed class SlowServer : IDisposable
+    {
+        public readonly string Url;
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+
+        public SlowServer()
+        {
+            _listener.Start();
+            Url = "http://localhost:" + ((IPEndPoint)_listener.LocalEndpoint).Port + "/";
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = _listener.AcceptTcpClient();
+                        new Thread(() => Send(client)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (SocketException)
+                {
+                    // Stopped
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        private static void Send(TcpClient client)
+        {
+            using (client)
+            using (NetworkStream stream = client.GetStream())
+            {
+                try
+                {
+                    string request = new StreamReader(stream).ReadLine();
+                    byte[] header = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000000\r\nConnection: close\r\n\r\n");
+                    stream.Write(header, 0, header.Length);
+                    while (request.StartsWith("GET"))
+                    {
+                        stream.Write(new byte[1024], 0, 1024);
+                        Thread.Sleep(100);
+                    }
+                }
+                catch (IOException)
+                {
+                    // The download was stopped
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+        }
+    }
 }

@@ -1,12 +1,15 @@
 /*
  * The update jobs run as the user starts them, against the web-service stand-in: the plain start,
- * the manual check and its branches, the download and its failure, clear, and a second copy
- * resuming a paused download.
+ * the manual check and its branches, the download and its failure, the download window's tray
+ * menu, clear, and a second copy resuming a paused download.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BRAROZO.Updates.Client.Tests
@@ -58,12 +61,13 @@ namespace BRAROZO.Updates.Client.Tests
         }
 
         /// <summary>
-        /// A download job of the sample update's file, paused as the user left it.
+        /// A download job of the sample update's file (or of the file at url), paused as the user
+        /// left it.
         /// </summary>
-        private static void PausedDownload(UpdateConfig config)
+        private static void PausedDownload(UpdateConfig config, string url = null)
         {
             UpdateCollection updates = new UpdateCollection();
-            updates.Url = new Uri(Services.SampleData + "/updates/earnie32/1.1.0.0/").AbsoluteUri;
+            updates.Url = url ?? new Uri(Services.SampleData + "/updates/earnie32/1.1.0.0/").AbsoluteUri;
             updates.AddFile(new UpdateFile { Name = "[appDir]\\TaxTables.dat", Url = "TaxTables.dat.zip" });
             new Downloader(ref config, ref updates);
             Assert.Equal(BitsJobState.SUSPENDED, new Downloader(ref config).GetState());
@@ -257,6 +261,77 @@ namespace BRAROZO.Updates.Client.Tests
                     ProgramRun.Main(new[] { "clear all current downloads", "Yes", "Downloads cleared", "OK" }, "clear");
 
                     Assert.Contains("Downloads cleared", string.Join("|", ProgramRun.Seen));
+                    Assert.Equal(BitsJobState.ERROR, new Downloader(ref config).GetState());
+                }
+                finally
+                {
+                    new Downloader(ref config).CancelDownload();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs "manual", which offers to resume the paused download, and clicks the download
+        /// window's tray menu items in turn; returns whether the tray icon was gone when the
+        /// window closed.
+        /// </summary>
+        private static bool RunWithTrayMenu(string[] answers, params string[] items)
+        {
+            bool iconGoneAtClose = false;
+            Thread clicker = new Thread(() =>
+            {
+                DownloadForm form = null;
+                for (int i = 0; i < 300 && form == null; i++)
+                {
+                    Thread.Sleep(100);
+                    try
+                    {
+                        form = Application.OpenForms.OfType<DownloadForm>().FirstOrDefault(f => f.IsHandleCreated);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // A window opened or closed meanwhile
+                    }
+                }
+                if (form == null)
+                {
+                    return;
+                }
+                NotifyIcon icon = (NotifyIcon)typeof(DownloadForm).GetField("nfiStatus", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                bool iconGone = false;
+                form.Invoke((MethodInvoker)(() =>
+                {
+                    icon.Disposed += (sender, e) => iconGone = true;
+                    form.FormClosed += (sender, e) => iconGoneAtClose = iconGone;
+                }));
+                foreach (string item in items)
+                {
+                    Thread.Sleep(1000);
+                    form.BeginInvoke((MethodInvoker)(() => icon.ContextMenuStrip.Items.Cast<ToolStripItem>().First(m => m.Text.Replace("&", "") == item).PerformClick()));
+                }
+            });
+            clicker.Start();
+            ProgramRun.Main(answers, "manual");
+            clicker.Join();
+            return iconGoneAtClose;
+        }
+
+        [Fact]
+        public void TrayMenuExitPausesAndCancelEndsTheDownloadBothRemovingTheTrayIcon()
+        {
+            using (Settings settings = new Settings())
+            using (TempFolder product = new TempFolder())
+            using (SlowServer server = new SlowServer())
+            {
+                UpdateConfig config = settings.Load("productName", "earnie32", "applicationPath", product.Path, "downloadPath", product.Path + "downloads/");
+                PausedDownload(config, server.Url);
+                try
+                {
+                    Assert.True(RunWithTrayMenu(new[] { "continue downloading", "Yes", "want to exit", "Yes" }, "Pause", "Exit"));
+                    Assert.Equal(BitsJobState.SUSPENDED, new Downloader(ref config).GetState());
+
+                    Assert.True(RunWithTrayMenu(new[] { "continue downloading", "Yes", "want to cancel", "Yes", "Download cancelled", "OK" }, "Cancel"));
+                    Assert.Contains("Download cancelled", string.Join("|", ProgramRun.Seen));
                     Assert.Equal(BitsJobState.ERROR, new Downloader(ref config).GetState());
                 }
                 finally
