@@ -105,6 +105,7 @@ namespace BRAROZO.Updates.Client.Tests
 
                     string seen = string.Join("|", ProgramRun.Seen);
                     Assert.Contains("Payroll 1.1.0.0 - Terms and Conditions", seen);
+                    Assert.Contains(File.ReadAllLines(Services.SampleData + "/updates/earnie32/1.1.0.0/terms.txt")[0], seen);
                     Assert.Contains("You are now on version 1.1.0.0", seen);
                     Assert.Equal("old notes", File.ReadAllText(_folder + "ReleaseNotes.txt.1.0.0.0"));
                     Assert.Equal("1.1.0.0", new UpdateConfig().Version);
@@ -211,6 +212,8 @@ namespace BRAROZO.Updates.Client.Tests
                             Thread.Sleep(500);
                         }
 
+                        // A version without terms: the terms form shows the update's url
+                        Assert.Contains("/files/earnie32/1.2.0.0/", string.Join("|", ProgramRun.Seen));
                         string log = ProgramRun.Log();
                         Assert.Contains("Self update required", log);
                         Assert.Contains("Update command line parameter found", log);

@@ -13,12 +13,14 @@
  *   GetMessage(productName, serialNo): the product's newest message (the last in its file), or
  *     no node when the product has none.
  *   GetContractExpiryDate(product, serialNo): always refused with a SOAP fault.
- * GET (or HEAD) /files/<product>/<version>/<file> serves a file of that update.
+ * GET (or HEAD) /files/<product>/<version>/<file> serves a file of that update, and
+ * /files/<product>/<version>/ (the update's url) that version's terms.
  *
  * Data folder:
  *   updates/<product>/<version>/update.xml  an <update> element with <file> children; the
  *                                           files' url attributes are names in that folder
  *   updates/<product>/<version>/<files>     the files to download
+ *   updates/<product>/<version>/terms.txt   the terms of the update (none: not found)
  *   messages/<product>.xml                  <messages> with <message> children
  */
 using System;
@@ -92,6 +94,11 @@ namespace BRAROZO.Updates.Services
         {
             string[] parts = context.Request.Url.AbsolutePath.Trim('/').Split(new char[] { '/' }, 4);
             string file = null;
+
+            if (parts.Length == 3 && parts[0] == "files")
+            {
+                parts = new string[] { parts[0], parts[1], parts[2], "terms.txt" };
+            }
 
             if (parts.Length == 4 && parts[0] == "files")
             {
