@@ -50,18 +50,6 @@ namespace BRAROZO.Updates.Client.Tests
             File.WriteAllText(_messages, messages);
         }
 
-        /// <summary>
-        /// The product stand-in's record of its starts, once it has written it.
-        /// </summary>
-        private static string Started(TempFolder product)
-        {
-            for (int i = 0; i < 100 && !File.Exists(product.Path + "started.log"); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return File.Exists(product.Path + "started.log") ? File.ReadAllText(product.Path + "started.log") : "";
-        }
-
         [Fact]
         public void InstallCommandInstallsTheDownloadedUpdate()
         {
@@ -81,7 +69,7 @@ namespace BRAROZO.Updates.Client.Tests
                     Assert.StartsWith("TaxYear=", File.ReadAllText(_folder + "TaxTables.dat"));
                     Assert.Contains("Path=" + Functions.GetCurrentFolder(false) + "\\Payroll.exe", File.ReadAllText(_folder + "Payroll.lnk"));
                     Assert.Equal("1.1.0.0", new UpdateConfig().Version);
-                    Assert.StartsWith("Payroll.exe", Started(product));
+                    Assert.StartsWith("Payroll.exe", UpdateJobTests.Started(product));
                 }
                 finally
                 {
@@ -109,7 +97,7 @@ namespace BRAROZO.Updates.Client.Tests
                     Assert.Contains("You are now on version 1.1.0.0", seen);
                     Assert.Equal("old notes", File.ReadAllText(_folder + "ReleaseNotes.txt.1.0.0.0"));
                     Assert.Equal("1.1.0.0", new UpdateConfig().Version);
-                    Assert.StartsWith("Payroll.exe", Started(product));
+                    Assert.StartsWith("Payroll.exe", UpdateJobTests.Started(product));
                 }
                 finally
                 {
@@ -167,7 +155,7 @@ namespace BRAROZO.Updates.Client.Tests
                     Assert.Equal("old notes", File.ReadAllText(_folder + "ReleaseNotes.txt"));
                     Assert.False(File.Exists(_folder + "ReleaseNotes.txt.1.0.0.0"));
                     Assert.Equal("1.0.0.0", new UpdateConfig().Version);
-                    Assert.StartsWith("Payroll.exe", Started(product));
+                    Assert.StartsWith("Payroll.exe", UpdateJobTests.Started(product));
                 }
                 finally
                 {
@@ -186,12 +174,7 @@ namespace BRAROZO.Updates.Client.Tests
             {
                 // The sample data with a newer version that holds the updater's own file (the same
                 // bytes, so the program folder keeps a working program)
-                foreach (string file in Directory.GetFiles(Services.SampleData, "*", SearchOption.AllDirectories))
-                {
-                    string copy = data.Path + file.Substring(Services.SampleData.Length + 1);
-                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                    File.Copy(file, copy);
-                }
+                UpdateJobTests.CopyData(data.Path);
                 string update = data.Path + "updates/earnie32/1.2.0.0/";
                 Directory.CreateDirectory(update);
                 File.Copy(_folder + "Auto Update.exe", update + "Auto Update.exe");
@@ -223,7 +206,7 @@ namespace BRAROZO.Updates.Client.Tests
                         Assert.True(File.Exists(_folder + "Auto Update Updater.exe.1.2.0.0"));
                         Assert.Equal("Version 1.2.0.0", File.ReadAllText(_folder + "ReleaseNotes.txt"));
                         Assert.Equal("1.2.0.0", new UpdateConfig().Version);
-                        Assert.StartsWith("Payroll.exe", Started(product));
+                        Assert.StartsWith("Payroll.exe", UpdateJobTests.Started(product));
                     }
                     finally
                     {

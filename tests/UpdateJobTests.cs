@@ -32,7 +32,7 @@ namespace BRAROZO.Updates.Client.Tests
         /// <summary>
         /// A copy of the sample service data in folder; returns its earnie32 update's folder.
         /// </summary>
-        private static string CopyData(string folder)
+        internal static string CopyData(string folder)
         {
             foreach (string file in Directory.GetFiles(Services.SampleData, "*", SearchOption.AllDirectories))
             {
@@ -51,7 +51,7 @@ namespace BRAROZO.Updates.Client.Tests
             File.Copy(ProgramRun.Folder + "Payroll.exe", product.Path + "Payroll.exe");
         }
 
-        private static string Started(TempFolder product)
+        internal static string Started(TempFolder product)
         {
             for (int i = 0; i < 100 && !File.Exists(product.Path + "started.log"); i++)
             {
