@@ -286,7 +286,7 @@ namespace BRAROZO.Updates.Client
                 int newMessages = 0;
                 foreach(Message message in this.Values) 
                 {
-                    if (message.Deleted) newMessages++;
+                    if (!message.Read && !message.Deleted) newMessages++;
                 }
                 return newMessages;
             }

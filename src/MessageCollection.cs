@@ -391,7 +391,7 @@ namespace BRAROZO.Updates.Client
 				int unreadMessages = 0;
 				foreach (Message msg in this.Values)
 				{
-					if (msg.Deleted)
+					if (!msg.Read && !msg.Deleted)
 						unreadMessages += 1;
 				}
 				return unreadMessages;
