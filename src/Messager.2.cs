@@ -76,15 +76,12 @@ namespace BRAROZO.Updates.Client
 
                         if (xmlMessage != null)
                         {
-                            Log.LogEvent("Message: " + xmlMessage.ToString());
+                            Log.LogEvent("Message: " + xmlMessage.OuterXml);
                         }
                         else
                         {
                             AddError("No response from message web service");
                         }
-
-                        // Dispose is skipped when GetMessage throws.
-                        service.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -92,6 +89,10 @@ namespace BRAROZO.Updates.Client
                     }
                     finally
                     {
+                        if (service != null)
+                        {
+                            service.Dispose();
+                        }
                         service = null;
                     }
                 }

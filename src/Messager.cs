@@ -71,10 +71,9 @@ namespace BRAROZO.Updates.Client
 						// A null reply is logged as an error even though no exception occurred,
 						// and null is still returned.
 						if(updateMessage!=null)
-							Log.LogEvent("Message: " + updateMessage.ToString());
+							Log.LogEvent("Message: " + updateMessage.OuterXml);
 						else
 							AddError("No response from message web service");
-						svc.Dispose();
 					}
 					catch (Exception ex)
 					{
@@ -82,6 +81,8 @@ namespace BRAROZO.Updates.Client
 					}
 					finally
 					{
+						if (svc != null)
+							svc.Dispose();
 						svc = null;
 					}
 				}
