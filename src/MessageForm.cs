@@ -9,6 +9,7 @@ namespace BRAROZO.Updates.Client
     {
         // private data
         bool _isResizable;
+        Font _boldFont;
 
         public MessageForm(string message, string caption, MessageBoxIcon icon, 
                            string yesText, string noText, string cancelText, 
@@ -121,7 +122,7 @@ namespace BRAROZO.Updates.Client
                     if (leftPos == 0)
                         leftPos = btnNo.Left;
 
-                    if (newWidth >= 0)
+                    if (newWidth > 0)
                         newWidth += 10;
                     newWidth += btnNo.Width;
                 }
@@ -129,7 +130,7 @@ namespace BRAROZO.Updates.Client
                 {
                     if (leftPos == 0)
                         leftPos = btnCancel.Left;
-                    if (newWidth >= 0)
+                    if (newWidth > 0)
                         newWidth += 10;
 
                     newWidth += btnCancel.Width;
@@ -197,16 +198,25 @@ namespace BRAROZO.Updates.Client
                 if (rtbMessage.Text.IndexOf("MUST") != -1)
                 {
                     rtbMessage.SelectionStart = rtbMessage.Find("MUST");
-                    Font boldFont = new Font(rtbMessage.Font,
+                    if (_boldFont == null)
+                    {
+                        _boldFont = new Font(rtbMessage.Font,
                                             FontStyle.Bold |
                                             FontStyle.Underline);
-                    rtbMessage.SelectionFont = boldFont;
+                        Disposed += new EventHandler(MessageForm_Disposed);
+                    }
+                    rtbMessage.SelectionFont = _boldFont;
                     rtbMessage.Select(0, 0);
                 }
                 RepositionControls();
                 this.Refresh();
                 Application.DoEvents();
             }
+        }
+
+        private void MessageForm_Disposed(object sender, EventArgs e)
+        {
+            _boldFont.Dispose();
         }
 
         private void CentraliseWindow()
