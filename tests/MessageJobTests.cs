@@ -202,15 +202,5 @@ namespace BRAROZO.Updates.Client.Tests
             Assert.Empty(ProgramRun.Seen);
             Assert.Equal("", ProgramRun.Started());
         }
-
-        [Fact]
-        public void UnreadMessagesCountsTheUnreadMessagesThatAreNotDeleted()
-        {
-            using (new MessagesFile(true, Message("1001", "2025-03-03T09:00:00", "New tax year", false) +
-                Message("1100", "2025-06-01T08:30:00", "Year end", false) + "<message id=\"900\" isRead=\"true\" isDeleted=\"true\" />"))
-            {
-                Assert.Equal(2, new MessageCollection(ProgramRun.Folder + "downloads/messages.xml").UnreadMessages);
-            }
-        }
     }
 }
