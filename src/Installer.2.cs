@@ -40,7 +40,7 @@ namespace BRAROZO.Updates.Client
 			foreach (object obj in  updates.Values) {
 				UpdateFile updateFile = (UpdateFile)obj;
 				
-				if (updates.Version == "5.16.0.100"){
+				if (result == DialogResult.Yes && updates.Version == "5.16.0.100"){
 					result = MessageBox.Show("This update may require a restart," + Environment.NewLine + Environment.NewLine + "Do you want to Continue ?", "Update ready for installation", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 					break;
 				}
@@ -254,6 +254,7 @@ namespace BRAROZO.Updates.Client
 							Progress.Message = "Rolling back files..." + Environment.NewLine + backupFileName;
 						}
 						
+						DeleteFile(ref config, fileName);
 						File.Move(backupFileName, fileName);
 						Wait();
 								
@@ -473,17 +474,17 @@ namespace BRAROZO.Updates.Client
 					}
 					
 					process.Start();
-					process.WaitForExit(60000);
+					// -1 when it has not finished within 60 seconds
+					int exitCode = process.WaitForExit(60000) ? process.ExitCode : -1;
 					
-					if (process.ExitCode != 0) {
+					if (exitCode != 0) {
 						if (config.Debug == true) {
-							MessageBox.Show("Error " + (register ? "Registering" : "Unregistering") + " dll: " + fileName + Environment.NewLine + "Exit code: " + process.ExitCode.ToString("0"));
+							MessageBox.Show("Error " + (register ? "Registering" : "Unregistering") + " dll: " + fileName + Environment.NewLine + "Exit code: " + exitCode.ToString("0"));
 						}
-						AddError("Error " + (register ? "Registering" : "Unregistering") + " dll: " + fileName + ", exit code: " + process.ExitCode.ToString("0"));
+						AddError("Error " + (register ? "Registering" : "Unregistering") + " dll: " + fileName + ", exit code: " + exitCode.ToString("0"));
 					} else {
 						Log.LogEvent((register ? "Registered" : "Unregistered") + " file: " + fileName);
 					}
-					process.Dispose();
 					
 					Wait();
 				} else {
@@ -493,6 +494,9 @@ namespace BRAROZO.Updates.Client
 				AddError("Error " + (register ? "Registering" : "Unregistering") + " file: " + fileName + ", error: " + ex.Message);
 				throw ex;
 			} finally {
+				if (process != null) {
+					process.Dispose();
+				}
 				process = null;
 			}
 		}
@@ -506,8 +510,9 @@ namespace BRAROZO.Updates.Client
 				if (inprocKey != null) {
 					try {
 						string registeredFileName = inprocKey.GetValue(null).ToString();
-						if (registeredFileName.Trim().ToLower().EndsWith( dllName) && File.Exists(registeredFileName)) {
+						if (Path.GetFileName(registeredFileName.Trim()).ToLower() == dllName && File.Exists(registeredFileName)) {
 							fileName = registeredFileName;
+							inprocKey.Close();
 							break;
 						}
 					} catch  {
@@ -515,9 +520,8 @@ namespace BRAROZO.Updates.Client
 					
 					inprocKey.Close();
 				}
-				
-				root.Close();
 			}
+			root.Close();
 			return fileName;
 		}
 		
@@ -545,7 +549,12 @@ namespace BRAROZO.Updates.Client
 
 							process.Start();
 							
-							Functions.SetApplicationWindowToFront(process.ProcessName);
+							try {
+								Functions.SetApplicationWindowToFront(process.ProcessName);
+							} catch (InvalidOperationException) {
+								// The program has already exited, or the shell opened the file in a
+								// program that was running: there is no window of its own
+							}
 							
 							if (wait) {
 								string exitCode = "";
@@ -555,18 +564,24 @@ namespace BRAROZO.Updates.Client
 								
 								Log.LogEvent("Finished application: " + fileName + ", Exit Code: " + exitCode );
 								
-								if (exitRestartCodes.Contains(exitCode)) {
+								// The codes are comma lists, e.g. "3010,1641"; a restart code is a
+								// success too, and with no success codes only 0 is
+								if (Array.IndexOf(exitRestartCodes.Replace(" ", "").Split(','), exitCode) >= 0) {
 									Log.LogEvent("Finished application: " + fileName + ", Restart Required");
 									updates.RequiresRestart = true;
+								} else if (Array.IndexOf((0 < exitSuccessCodes.Length ? exitSuccessCodes : "0").Replace(" ", "").Split(','), exitCode) < 0) {
+									return false;
 								}
 							}
 							
-							process.Dispose();
 							returnValue = true;
 							
 						} catch (Exception ex) {
 							MessageBox.Show("Failed to start " + fileName + Environment.NewLine + Environment.NewLine + "Error: " + ex.Message, "Auto Update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 						} finally {
+							if (process != null) {
+								process.Dispose();
+							}
 							process = null;
 						}
 					} catch (Exception runException) {

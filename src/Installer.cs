@@ -382,9 +382,9 @@ namespace BRAROZO.Updates.Client
             //Run through and copy/delete all files
             foreach (UpdateFile file in updates.Values)
             {
+                fileCount += 1;
                 Progress.Message = "Updating software Please Wait..." +
                     Environment.NewLine + "File " + fileCount + " of " + numOfFiles;
-                fileCount += 1;
 
                 try
                 {
@@ -682,8 +682,10 @@ namespace BRAROZO.Updates.Client
                     try
                     {
                         string regName = regKey.GetValue(null).ToString();
-                        if (regName.Trim().ToLower().EndsWith(name) && File.Exists(regName))
+                        if (Path.GetFileName(regName.Trim()).ToLower() == name && File.Exists(regName))
                         {
+                            regKey.Close();
+                            key.Close();
                             return regName;
                         }
                     }
@@ -691,10 +693,9 @@ namespace BRAROZO.Updates.Client
 
                     regKey.Close();
                 }
-
-                key.Close();
             }
 
+            key.Close();
             return fileName;
         }
         private bool RunFile(ref UpdateConfig config, ref UpdateCollection updates, string fileName, string arguments, bool wait, string exitSuccessCodes, string exitRestartCodes)
@@ -722,7 +723,15 @@ namespace BRAROZO.Updates.Client
 
                             process.Start();
 
-                            Functions.SetApplicationWindowToFront(process.ProcessName, null);
+                            try
+                            {
+                                Functions.SetApplicationWindowToFront(process.ProcessName, null);
+                            }
+                            catch (InvalidOperationException)
+                            {
+                                // The program has already exited, or the shell opened the file in
+                                // a program that was running: there is no window of its own
+                            }
 
                             if (wait)
                             {
@@ -730,24 +739,31 @@ namespace BRAROZO.Updates.Client
                                 process.WaitForExit();
                                 exitCode = process.ExitCode.ToString();
                                 Log.LogEvent("Finished application: " + fileName + ", Exit Code: " + exitCode);
-                                if (exitRestartCodes.Contains(exitCode))
+                                // The codes are comma lists, e.g. "3010,1641"; a restart code is a
+                                // success too, and with no success codes only 0 is
+                                if (Array.IndexOf(exitRestartCodes.Replace(" ", "").Split(','), exitCode) >= 0)
                                 {
                                     Log.LogEvent("Finished application: " + fileName + ", Restart Required");
                                     updates.RequiresRestart = true;
                                 }
+                                else if (Array.IndexOf((0 < exitSuccessCodes.Length ? exitSuccessCodes : "0").Replace(" ", "").Split(','), exitCode) < 0)
+                                {
+                                    AddError("Error running file: " + fileName + ", Exit code: " + exitCode);
+                                    return false;
+                                }
                             }
-
-                            process.Dispose();
 
                             result = true;
                         }
                         catch (Exception ex)
                         {
+                            AddError("Error running file: " + fileName + ", Exception: " + ex.Message);
                             MessageBox.Show("Failed to start " + fileName + Environment.NewLine + Environment.NewLine + "Error: " + ex.Message,
                                 "Auto Update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
                         finally
                         {
+                            process.Dispose();
                             process = null;
                         }
                     }
