@@ -523,9 +523,8 @@ namespace BRAROZO.Updates.Client
                         {
                             // The downloaded version is not newer than config.DefaultVersion. The
                             // download and update records are discarded, and true is returned so
-                            // the loop checks again.
-                            CancelUpdate(ref config, ref updates);
-                            return true;
+                            // the loop checks again, false when they could not be.
+                            return CancelUpdate(ref config, ref updates);
                         }
                         else if (installer.InstallNow(ref updates, ref config))
                         {
@@ -545,7 +544,7 @@ namespace BRAROZO.Updates.Client
                                     // The "runas" verb needs UseShellExecute set to true to raise
                                     // the UAC elevation prompt.
                                     process.StartInfo.Verb = "runas";
-                                    process.StartInfo.FileName = exeName;
+                                    process.StartInfo.FileName = Assembly.GetEntryAssembly().Location;
                                     process.StartInfo.Arguments = "install";
                                     process.StartInfo.UseShellExecute = true;
                                     
@@ -562,8 +561,6 @@ namespace BRAROZO.Updates.Client
                                     processExitCode = process.ExitCode;
 
                                     Log.LogEvent(exeName + " launched, exit code: " + process.ExitCode);
-
-                                    process.Dispose();
                                 }
                                 catch (Exception ex)
                                 {
@@ -572,6 +569,10 @@ namespace BRAROZO.Updates.Client
                                 }
                                 finally
                                 {
+                                    if (process != null)
+                                    {
+                                        process.Dispose();
+                                    }
                                     process = null;
                                 }
 
@@ -675,8 +676,7 @@ namespace BRAROZO.Updates.Client
 
                             if (UpdateAlreadyInstalled(ref config, ref updates))
                             {
-                                CancelUpdate(ref config, ref updates);
-                                return true;
+                                return CancelUpdate(ref config, ref updates);
                             }
                             else if (MessageBox.Show("The last time you logged in you chose to download a software update then paused the download." + Environment.NewLine + Environment.NewLine + "Do you want to continue downloading the update now?", "Download Software Update", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                             {
@@ -718,8 +718,7 @@ namespace BRAROZO.Updates.Client
 
                                     if (UpdateAlreadyInstalled(ref config, ref updates))
                                     {
-                                        CancelUpdate(ref config, ref updates);
-                                        return true;
+                                        return CancelUpdate(ref config, ref updates);
                                     }
                                     else if (updater.UpdatingNow(ref config, ref updates))
                                     {
@@ -1054,15 +1053,21 @@ namespace BRAROZO.Updates.Client
 
                 CancelDownload(ref config, true);
                 updates.Delete();
+                // Delete only logs its errors: a record still there, e.g. in a locked file, failed
+                if (new UpdateCollection(ref config).Version == updates.Version)
+                {
+                    throw new Exception("the update record could not be deleted");
+                }
 
                 Log.LogEvent("Update Cancelled");
             }
             catch (Exception ex)
             {
                 Log.LogError("Error clearing downloads: " + ex.Message);
+                return false;
             }
 
-            // This always returns true, even if cancelling failed. Failures are only logged.
+            // A failure above gives false, so Main's loop does not find the same record again
             return true;
         }
 

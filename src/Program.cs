@@ -109,7 +109,7 @@ namespace BRAROZO.Updates.Client
                                 // mandatory or critical update must block launch, so the product
                                 // is never started twice here.
                                 bool runApplication = !config.ManualUpdate;
-                                // UpdatesAvailable returns true only after cancelling an update
+                                // UpdatesAvailable returns true only after deleting an update
                                 // record that is already installed, or after an install that
                                 // finished without needing a restart, so the loop checks again for
                                 // a further version. For example, a stale record equal to
@@ -610,8 +610,7 @@ namespace BRAROZO.Updates.Client
                     if (UpdateAlreadyInstalled(ref config, ref updates))
                     {
                         Log.LogEvent("Cancelling update as already installed");
-                        CancelUpdate(ref config, ref updates);
-                        return true;
+                        return CancelUpdate(ref config, ref updates);
                     }
 
                     // Updates that are already downloaded and ready take priority over any new
@@ -1222,7 +1221,7 @@ namespace BRAROZO.Updates.Client
 
         /// <summary>
         /// Cancels the BITS job silently and then deletes the update record. Returns true only when
-        /// both steps complete without an exception.
+        /// both steps complete without an exception and the record is gone.
         /// </summary>
         private static bool CancelUpdate(ref UpdateConfig config, ref UpdateCollection updates)
         {
@@ -1233,6 +1232,11 @@ namespace BRAROZO.Updates.Client
                 Log.LogEvent("Cancelling update, version: " + updates.Version.ToString());
                 CancelDownload(ref config, true);
                 updates.Delete();
+                // Delete only logs its errors: a record still there, e.g. in a locked file, failed
+                if (new UpdateCollection(ref config).Version == updates.Version)
+                {
+                    throw new Exception("the update record could not be deleted");
+                }
 
                 Log.LogEvent("Update Cancelled");
                 retValue = true;
