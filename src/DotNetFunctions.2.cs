@@ -64,6 +64,11 @@ namespace BRAROZO.Updates.Client
                 }
 
                 bRetVal = ReadLocalMachineRegistry(@"SOFTWARE\Microsoft\.NETFramework\Policy\" + strTemp);
+                // 4.5 updates 4.0 in place and adds no policy key; it sets Release, 378389 or more
+                if (dotNetVersion == DotNetVersion.DotNet_4_5)
+                {
+                    bRetVal = 378389 <= Convert.ToInt32(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Release", 0));
+                }
                 // When the v4.0 policy key is missing, v4.5 counts as satisfying 4.0. That retry
                 // sets dotNetVersion to 4.5, so it cannot recurse again.
                 if (bRetVal == false && dotNetVersion == DotNetVersion.DotNet_4_0)

@@ -3,7 +3,8 @@
  * installed by testing whether its key under SOFTWARE\Microsoft\.NETFramework\Policy in
  * HKEY_LOCAL_MACHINE can be opened. IsDotNetInstalled turns the enum into a key name such as
  * "v3.5" and calls ReadLocalMachineRegistry, which reports only whether the key exists, never its
- * contents.
+ * contents. 4.5 has no policy key of its own: it is read from the Release value of the v4 Full
+ * setup key.
  */
 using Microsoft.Win32;
 
@@ -100,6 +101,11 @@ namespace BRAROZO.Updates.Client
 				// Example: DotNet_3_5 opens SOFTWARE\Microsoft\.NETFramework\Policy\v3.5, and any
 				// exception on the way is turned into false by the catch below.
 				isInstalled = ReadLocalMachineRegistry(@"SOFTWARE\Microsoft\.NETFramework\Policy\" + versionToTest);
+				// 4.5 updates 4.0 in place and adds no policy key; it sets Release, 378389 or more
+				if (dotNetVersion == DotNetVersion.DotNet_4_5)
+				{
+					isInstalled = 378389 <= System.Convert.ToInt32(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Release", 0));
+				}
 				// if 4.0 is not found, 4.5, which is an update to 4.0, also counts
 				if (!isInstalled && dotNetVersion == DotNetVersion.DotNet_4_0)
 				{
