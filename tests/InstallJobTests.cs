@@ -1,9 +1,10 @@
 /*
  * The install jobs run as the user starts them, against the web-service stand-in: the update that
  * the manual check downloaded is installed by "install N" and by the plain start, an install that
- * stopped part way is undone by "rollback", an install whose file cannot be written is rolled back,
- * and an update holding the updater's own file goes through "Auto Update Updater.exe update" and
- * "Auto Update.exe install Y", each in its own process.
+ * stopped part way is undone by "rollback", an install whose file cannot be written or whose run
+ * file fails is rolled back, an update holding the updater's own file goes through "Auto Update
+ * Updater.exe update" and "Auto Update.exe install Y", each in its own process, and a plain start
+ * whose installed-version record cannot be deleted still starts the product.
  */
 using System;
 using System.Diagnostics;
@@ -212,6 +213,78 @@ namespace BRAROZO.Updates.Client.Tests
                     {
                         Clean(messages);
                     }
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RunFileThatCannotStartOrExitsWithAFailureCodeIsRolledBack(bool executable)
+        {
+            string messages = File.ReadAllText(_messages);
+            using (Settings settings = new Settings())
+            using (TempFolder product = new TempFolder())
+            using (TempFolder data = new TempFolder())
+            {
+                // A run file that cannot be started (not executable), or that exits with 1 while
+                // its restart code is 3010
+                string update = UpdateJobTests.CopyData(data.Path);
+                File.WriteAllText(update + "Setup.sh", "#!/bin/sh\nexit 1\n");
+                File.WriteAllText(update + "update.xml", File.ReadAllText(update + "update.xml").Replace("</update>",
+                    "<file name=\"[appDir]\\Setup.sh\" url=\"Setup.sh\" action=\"run\" wait=\"true\" exitRestartCodes=\"3010\" /></update>"));
+                using (Services services = new Services(data.Path))
+                {
+                    try
+                    {
+                        Download(settings, product, services);
+                        if (executable)
+                        {
+                            Process.Start("chmod", "+x \"" + product.Path + "downloads/Setup.sh\"").WaitForExit();
+                        }
+                        ProgramRun.Main(new[] { "Failed to start", "OK", "installation failed", "OK", "Restart Required", "No" }, "install", "N", "Auto Update", "user");
+
+                        string seen = string.Join("|", ProgramRun.Seen);
+                        Assert.Contains("Install failed", seen);
+                        Assert.DoesNotContain("Restart Required", seen);
+                        Assert.Equal("old notes", File.ReadAllText(_folder + "ReleaseNotes.txt"));
+                        Assert.Equal("1.0.0.0", new UpdateConfig().Version);
+                        Assert.StartsWith("Payroll.exe", UpdateJobTests.Started(product));
+                    }
+                    finally
+                    {
+                        File.Delete(_folder + "Setup.sh");
+                        Clean(messages);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void PlainStartWithAnInstalledUpdateRecordThatCannotBeDeletedStartsTheProduct()
+        {
+            string messages = File.ReadAllText(_messages);
+            using (Settings settings = new Settings())
+            using (TempFolder product = new TempFolder())
+            using (Services services = new Services(Services.SampleData))
+            {
+                UpdateConfig config = UpdateJobTests.Earnie32(settings, product, services);
+                File.Copy(_folder + "Payroll.exe", product.Path + "Payroll.exe");
+                // A record of the installed version in a file that cannot be changed (immutable)
+                string file = Functions.GetUpdateFile(ref config);
+                File.WriteAllText(file, "<updates><update version=\"1.0.0.0\" url=\"\" isDownloaded=\"true\" isInstalled=\"true\" /></updates>");
+                Process.Start("chattr", "+i \"" + file + "\"").WaitForExit();
+                try
+                {
+                    ProgramRun.Main(new[] { "New tax year", "OK" });
+
+                    Assert.Contains("Error cancelling update", ProgramRun.Log());
+                    Assert.StartsWith("Payroll.exe", UpdateJobTests.Started(product));
+                }
+                finally
+                {
+                    Process.Start("chattr", "-i \"" + file + "\"").WaitForExit();
+                    File.WriteAllText(_messages, messages);
                 }
             }
         }
