@@ -4,6 +4,7 @@ using System.Collections;
 using System.IO;
 using System.Management;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -103,7 +104,7 @@ namespace BRAROZO.Updates.Client {
                                     aUpdateFile.Arguments = Functions.ReadAttribute(fileNode, "arguments", "");
                                     aUpdateFile.ExitSuccessCodes = Functions.ReadAttribute(fileNode, "exitSuccessCodes");
                                     aUpdateFile.ExitRestartCodes = Functions.ReadAttribute(fileNode, "exitRestartCodes");
-                                    aUpdateFile.DotNetInstaller = Convert.ToDecimal(Functions.ReadAttribute(fileNode, "dotNetInstaller", "0.0"));
+                                    aUpdateFile.DotNetInstaller = Convert.ToDecimal(Functions.ReadAttribute(fileNode, "dotNetInstaller", "0.0"), CultureInfo.InvariantCulture);
                                     aUpdateFile.IsCoreFile = Functions.ReadAttributeBool(fileNode, "isCoreFile", (Functions.IsCoreAutoUpdateFile(aUpdateFile.FileName) ? "true" : "false"));
                                     aUpdateFile.Wait = Functions.ReadAttributeBool(fileNode, "wait");
                                     if(aUpdateFile.FileName.ToLower().Contains("dotnetfx40_full_x86_x64.exe") && aUpdateFile.Arguments == "") {
@@ -129,7 +130,7 @@ namespace BRAROZO.Updates.Client {
                                                     aUpdateFile.ExitRestartCodes = args[1].Trim();
                                                     break;
                                                 case ".net":
-                                                    aUpdateFile.DotNetInstaller = Convert.ToDecimal(args[1].Trim());
+                                                    aUpdateFile.DotNetInstaller = Convert.ToDecimal(args[1].Trim(), CultureInfo.InvariantCulture);
                                                     break;
                                                 case "wait":
                                                     aUpdateFile.Wait = Convert.ToBoolean(args[1].Trim());
@@ -234,7 +235,7 @@ namespace BRAROZO.Updates.Client {
                         Functions.UpdateAttributeBool(ref doc, ref fileNode, "isInstalled", updateFile.Installed);
                         Functions.UpdateAttribute(ref doc, ref fileNode, "exitSuccessCodes", updateFile.ExitSuccessCodes);
                         Functions.UpdateAttribute(ref doc, ref fileNode, "exitRestartCodes", updateFile.ExitRestartCodes);
-                        Functions.UpdateAttribute(ref doc, ref fileNode, "dotNetInstaller", updateFile.DotNetInstaller.ToString("##0.0"));
+                        Functions.UpdateAttribute(ref doc, ref fileNode, "dotNetInstaller", updateFile.DotNetInstaller.ToString("##0.0", CultureInfo.InvariantCulture));
                         updateNode.AppendChild(fileNode);
                         fileNode = null;
                         Log.LogDebug("Added");

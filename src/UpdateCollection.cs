@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Collections.Generic;
@@ -89,7 +90,7 @@ namespace BRAROZO.Updates.Client
 							newFile.Arguments		= Functions.ReadAttribute(file, "arguments", "");
 							newFile.ExitSuccessCodes= Functions.ReadAttribute(file, "exitSuccessCodes", "");
 							newFile.ExitRestartCodes= Functions.ReadAttribute(file, "exitRestartCodes", "");
-							newFile.DotNetInstaller = Convert.ToDecimal(Functions.ReadAttribute(file, "dotNetInstaller", "0.0"));
+							newFile.DotNetInstaller = Convert.ToDecimal(Functions.ReadAttribute(file, "dotNetInstaller", "0.0"), CultureInfo.InvariantCulture);
 							newFile.Wait			= Functions.ReadAttribute(file, "wait", "false") == "true";
 							
 							if (newFile.FileName.ToLower().Contains("dotnetfx40_full_x86_x64.exe") && newFile.Arguments == "")
@@ -123,7 +124,7 @@ namespace BRAROZO.Updates.Client
 											newFile.ExitRestartCodes = pair[1].Trim();
 											break;
 										case ".net":
-											newFile.DotNetInstaller = Convert.ToDecimal(pair[1].Trim());
+											newFile.DotNetInstaller = Convert.ToDecimal(pair[1].Trim(), CultureInfo.InvariantCulture);
 											break;
 										case "wait":
 											newFile.Wait = Convert.ToBoolean(pair[1].Trim());
@@ -317,7 +318,7 @@ namespace BRAROZO.Updates.Client
 						f.Attributes.Append(attrib);
 
 						attrib			= doc.CreateAttribute("dotNetInstaller");
-						attrib.Value	= file.DotNetInstaller.ToString("##0.0");
+						attrib.Value	= file.DotNetInstaller.ToString("##0.0", CultureInfo.InvariantCulture);
 						f.Attributes.Append(attrib);
 						
 						version.AppendChild(f);

@@ -7,6 +7,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -212,6 +213,35 @@ namespace BRAROZO.Updates.Client.Tests
                     {
                         Clean(messages);
                     }
+                }
+            }
+        }
+
+        [Fact]
+        public void UpdateRecordKeepsItsDotNetVersionUnderACommaDecimalCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            using (TempFolder folder = new TempFolder())
+            {
+                try
+                {
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    File.WriteAllText(folder.Path + "updates.xml", "<updates><update version=\"9.0.0.0\">" +
+                        "<file name=\"[appDir]\\dotnetfx40_full_x86_x64.exe\" url=\"a\" /><file name=\"[appDir]\\b.exe\" url=\"b\" dotNetInstaller=\"3.5\" /></update></updates>");
+                    UpdateConfig config = new UpdateConfig();
+                    // the record as the service wrote it, then as it was saved
+                    foreach (string file in new[] { "updates.xml", "saved.xml" })
+                    {
+                        UpdateCollection updates = new UpdateCollection();
+                        updates.Load(ref config, folder.Path + file);
+                        Assert.Equal(4.0M, ((UpdateFile)updates["[appDir]\\dotnetfx40_full_x86_x64.exe"]).DotNetInstaller);
+                        Assert.Equal(3.5M, ((UpdateFile)updates["[appDir]\\b.exe"]).DotNetInstaller);
+                        updates.Save(ref config, folder.Path + "saved.xml");
+                    }
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
                 }
             }
         }
