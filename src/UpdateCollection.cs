@@ -243,7 +243,7 @@ namespace BRAROZO.Updates.Client
 					attrib.Value	= this.Version;
 					version.Attributes.Append(attrib);
 					
-					attrib			= doc.CreateAttribute("updateType");
+					attrib			= doc.CreateAttribute("updatetype");
 					attrib.Value	= _updateType;
 					version.Attributes.Append(attrib);
 					
