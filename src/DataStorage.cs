@@ -317,13 +317,14 @@ namespace BRAROZO.Updates.Client {
         public void Save(ref System.Xml.XmlDocument updatesDocument, string fileName) {
             try {
                 Log.LogEvent("Saving update, File: " + fileName);
+                Log.LogDebug("Saving");
+                updatesDocument.Save(fileName + ".new");
                 if (File.Exists(fileName)) {
                     Log.LogDebug("Deleting");
                     File.Delete(fileName);
                     Log.LogDebug("Deleted");
                 }
-                Log.LogDebug("Saving");
-                updatesDocument.Save(fileName);
+                File.Move(fileName + ".new", fileName);
                 Log.LogEvent("Saved");
             } catch (Exception ex) {
                 Log.LogError("Error saving update, Exception: " + ex.Message);

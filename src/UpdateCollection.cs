@@ -374,14 +374,15 @@ namespace BRAROZO.Updates.Client
 				// Force recreate of the file
 				if (saveFile)
 				{
+					Log.LogEvent("Saving: " + fileName);
+					doc.Save(fileName + ".new");
 					if (File.Exists(fileName))
 					{
 						Log.LogEvent("Deleting: " + fileName);
 						File.Delete(fileName);
 						Log.LogEvent("Deleted: " + fileName);
 					}
-					Log.LogEvent("Saving: " + fileName);
-					doc.Save(fileName);
+					File.Move(fileName + ".new", fileName);
 					Log.LogEvent("Saved: " + fileName);
 				}
 			}
