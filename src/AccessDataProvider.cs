@@ -111,9 +111,8 @@ namespace BRAROZO.Updates.Client
             {
                 return connection == null;
             }
-            // When dispose is false and the connection was null, this dereferences null and throws
-            // a NullReferenceException.
-            return connection.State == ConnectionState.Closed;
+            // Without dispose a null connection counts as closed too.
+            return connection == null || connection.State == ConnectionState.Closed;
         }
 
         private static string GetConnectionState(ref OleDbConnection connection)
@@ -308,10 +307,15 @@ namespace BRAROZO.Updates.Client
                 try
                 {
                     command = new OleDbCommand(selectSql, connection);
-                    retVal = command.ExecuteScalar();
-                    // Dispose is reached only on success. If ExecuteScalar throws, the command is
-                    // left for the garbage collector.
-                    command.Dispose();
+                    try
+                    {
+                        retVal = command.ExecuteScalar();
+                    }
+                    finally
+                    {
+                        // The command is disposed even when ExecuteScalar throws.
+                        command.Dispose();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -420,8 +424,14 @@ namespace BRAROZO.Updates.Client
                 try
                 {
                     command = new OleDbCommand(updateSql, connection);
-                    rowsAffected = command.ExecuteNonQuery();
-                    command.Dispose();
+                    try
+                    {
+                        rowsAffected = command.ExecuteNonQuery();
+                    }
+                    finally
+                    {
+                        command.Dispose();
+                    }
                 }
                 catch (Exception e)
                 {
