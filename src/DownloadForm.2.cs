@@ -231,6 +231,9 @@ namespace BRAROZO.Updates.Client
         private Downloader _downloader;
         private JobState _jobState;
         private bool _allowClose;
+        // Icons made from imlIcons' images, by index; each is made once, on first use, so the
+        // refreshes make no new icon handles
+        private System.Collections.Generic.Dictionary<int, Icon> _icons = new System.Collections.Generic.Dictionary<int, Icon>();
 
         #endregion
 
@@ -362,7 +365,7 @@ namespace BRAROZO.Updates.Client
                         lblInfo.Text = "Download complete";
                         prgDownload.Value = 100;
                         nfiStatus.Text = lblInfo.Text + Environment.NewLine + _downloader.GetTransferredMessage();
-                        Icon o = Icon.FromHandle(((Bitmap)imlIcons.Images[imlIcons.Images.Count - 2]).GetHicon());
+                        Icon o = GetIcon(imlIcons.Images.Count - 2);
                         nfiStatus.Icon = o;
                         Icon = o;
                         FinishDownload();
@@ -380,7 +383,7 @@ namespace BRAROZO.Updates.Client
                         lblInfo.Text = "Download paused... " + progress.ToString("##0") + "%";
                         prgDownload.Value = progress;
                         nfiStatus.Text = lblInfo.Text + Environment.NewLine + _downloader.GetTransferredMessage();
-                        o = Icon.FromHandle(((Bitmap)imlIcons.Images[GetProgressIcon(progress)]).GetHicon());
+                        o = GetIcon(GetProgressIcon(progress));
                         nfiStatus.Icon = o;
                         Icon = o;
                         break;
@@ -392,7 +395,7 @@ namespace BRAROZO.Updates.Client
                         // throws. Longer messages are cut to 60 characters plus "...", which gives
                         // 63.
                         nfiStatus.Text = (lblInfo.Text.Length < 64 ? lblInfo.Text : lblInfo.Text.Substring(0,60) + "...");
-                        o = Icon.FromHandle(((Bitmap)imlIcons.Images[imlIcons.Images.Count - 1]).GetHicon());
+                        o = GetIcon(imlIcons.Images.Count - 1);
                         nfiStatus.Icon = o;
                         Icon = o;
                         // Same as in FinishDownload: stop polling before the blocking NotifyForm
@@ -421,7 +424,7 @@ namespace BRAROZO.Updates.Client
                         lblInfo.Text = "Downloading... " + progress.ToString("##0") + "%";
                         prgDownload.Value = progress;
                         nfiStatus.Text = lblInfo.Text + Environment.NewLine + _downloader.GetTransferredMessage();
-                        o = Icon.FromHandle(((Bitmap)imlIcons.Images[GetProgressIcon(progress)]).GetHicon());
+                        o = GetIcon(GetProgressIcon(progress));
                         nfiStatus.Icon = o;
                         Icon = o;
                         break;
@@ -450,6 +453,16 @@ namespace BRAROZO.Updates.Client
                 // Any failure falls back to the first progress icon.
                 return 0;
             }
+        }
+        private Icon GetIcon(int index)
+        {
+            Icon icon;
+            if (!_icons.TryGetValue(index, out icon))
+            {
+                icon = Icon.FromHandle(((Bitmap)imlIcons.Images[index]).GetHicon());
+                _icons.Add(index, icon);
+            }
+            return icon;
         }
         private void Wait(int sleepTime)
         {

@@ -43,6 +43,11 @@ namespace BRAROZO.Updates.Client
         /// Whether the form should be allowed to close
         /// </summary>
         private bool _allowClose = false;
+        /// <summary>
+        /// Icons made from imlIcons' images, by index; each is made once, on first use, so the
+        /// polls make no new icon handles
+        /// </summary>
+        private Dictionary<int, System.Drawing.Icon> _icons = new Dictionary<int, System.Drawing.Icon>();
         #endregion
 
         #region Controls
@@ -386,7 +391,7 @@ namespace BRAROZO.Updates.Client
                         nfiStatus.Text = lblInfo.Text + Environment.NewLine + _downloader.GetTransferredMessage();
                         // Count - 2 is the last progress frame (index 12 of 14), so a completed
                         // job shows the full-progress icon rather than the error icon.
-                        icon = System.Drawing.Icon.FromHandle(((Bitmap)imlIcons.Images[imlIcons.Images.Count - 2]).GetHicon());
+                        icon = GetIcon(imlIcons.Images.Count - 2);
                         nfiStatus.Icon = icon;
                         this.Icon = icon;
                         // The job is finished from inside UpdateProgress, so FinishDownload's
@@ -407,7 +412,7 @@ namespace BRAROZO.Updates.Client
                         lblInfo.Text = "Download paused... " + progress.ToString("##0") + "%";
                         prgDownload.Value = progress;
                         nfiStatus.Text = lblInfo.Text + Environment.NewLine + _downloader.GetTransferredMessage();
-                        icon = System.Drawing.Icon.FromHandle(((Bitmap)imlIcons.Images[GetProgressIcon(progress)]).GetHicon());
+                        icon = GetIcon(GetProgressIcon(progress));
                         nfiStatus.Icon = icon;
                         this.Icon = icon;
                         break;
@@ -420,7 +425,7 @@ namespace BRAROZO.Updates.Client
                         // or more is cut to its first 60 characters plus "...", which gives 63.
                         nfiStatus.Text = (lblInfo.Text.Length < 64 ? lblInfo.Text : lblInfo.Text.Substring(0, 60) + "...");
                         // Count - 1 is the last image, the error icon.
-                        icon = System.Drawing.Icon.FromHandle(((Bitmap)imlIcons.Images[imlIcons.Images.Count - 1]).GetHicon());
+                        icon = GetIcon(imlIcons.Images.Count - 1);
                         nfiStatus.Icon = icon;
                         this.Icon = icon;
                         // On error the order is: stop polling, cancel the job, then drop the
@@ -456,7 +461,7 @@ namespace BRAROZO.Updates.Client
                         lblInfo.Text = "Downloading... " + progress.ToString("##0") + "%";
                         prgDownload.Value = progress;
                         nfiStatus.Text = lblInfo.Text + Environment.NewLine + _downloader.GetTransferredMessage();
-                        icon = System.Drawing.Icon.FromHandle(((Bitmap)imlIcons.Images[GetProgressIcon(progress)]).GetHicon());
+                        icon = GetIcon(GetProgressIcon(progress));
                         nfiStatus.Icon = icon;
                         this.Icon = icon;
                         break;
@@ -499,6 +504,22 @@ namespace BRAROZO.Updates.Client
                 // If the image list cannot be read, the first frame is used.
                 return 0;
             }
+        }
+
+        /// <summary>
+        /// Return the icon of an image in imlIcons
+        /// </summary>
+        /// <param name="index">Index of the image</param>
+        /// <returns></returns>
+        private System.Drawing.Icon GetIcon(int index)
+        {
+            System.Drawing.Icon icon;
+            if (!_icons.TryGetValue(index, out icon))
+            {
+                icon = System.Drawing.Icon.FromHandle(((Bitmap)imlIcons.Images[index]).GetHicon());
+                _icons.Add(index, icon);
+            }
+            return icon;
         }
 
         /// <summary>

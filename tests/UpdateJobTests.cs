@@ -378,5 +378,34 @@ namespace BRAROZO.Updates.Client.Tests
                 Assert.StartsWith("Payroll.exe", Started(product));
             }
         }
+
+        [Fact]
+        public void DownloadWindowPollsWithoutMakingANewIconEachTime()
+        {
+            using (Settings settings = new Settings())
+            using (TempFolder product = new TempFolder())
+            {
+                UpdateConfig config = settings.Load("productName", "earnie32", "applicationPath", product.Path, "downloadPath", product.Path + "downloads/");
+                PausedDownload(config);
+                try
+                {
+                    UpdateCollection updates = new UpdateCollection();
+                    using (DownloadForm form = new DownloadForm(ref config, ref updates))
+                    using ((NotifyIcon)typeof(DownloadForm).GetField("nfiStatus", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form))
+                    {
+                        MethodInfo poll = typeof(DownloadForm).GetMethod("UpdateProgress", BindingFlags.Instance | BindingFlags.NonPublic);
+                        poll.Invoke(form, null);
+                        System.Drawing.Icon icon = form.Icon;
+                        poll.Invoke(form, null);
+                        // The same progress shows the same icon, not one made from a new handle
+                        Assert.Same(icon, form.Icon);
+                    }
+                }
+                finally
+                {
+                    new Downloader(ref config).CancelDownload();
+                }
+            }
+        }
     }
 }
