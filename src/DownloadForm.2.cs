@@ -344,8 +344,10 @@ namespace BRAROZO.Updates.Client
                         case JobState.Cancelled:
                             ShowBalloonTip("Download cancelled", ToolTipIcon.Info);
                             MessageBox.Show("Download cancelled", "Auto Update", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                            // A cancelled download discards its pending updates.
+                            // A cancelled download discards its pending updates and closes the
+                            // form, however the job was cancelled.
                             _updates.Delete();
+                            _allowClose = true;
                             Close();
                             break;
                     }

@@ -256,9 +256,8 @@ namespace BRAROZO.Updates.Client
                     // job.
                     EnableTimer(false);
                     _downloader.CancelDownload();
-                    // This runs before _allowClose is set, so any Close issued inside
-                    // UpdateProgress still goes through the closing handler's check. The Close
-                    // below is the one that ends the form.
+                    // UpdateProgress sees the cancelled job, tells the user and closes the form;
+                    // the lines below close it should that poll fail.
                     UpdateProgress();
                     // As in FinishDownload, the tray icon is removed before the form closes.
                     nfiStatus.Dispose();
@@ -368,12 +367,14 @@ namespace BRAROZO.Updates.Client
                         case BitsJobState.CANCELLED:
                             ShowBalloonTip("Download cancelled", ToolTipIcon.Info);
                             MessageBox.Show("Download cancelled", "Auto Update", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                            // The update information is discarded. The Close that follows passes
-                            // through the closing handler, which honours it only when _allowClose
-                            // is already true.
+                            // The update information is discarded and the form closes, however the
+                            // job was cancelled. As in FinishDownload, the tray icon is removed
+                            // before the form closes, and nothing below touches it again.
                             _updates.Delete();
+                            nfiStatus.Dispose();
+                            _allowClose = true;
                             this.Close();
-                            break;
+                            return;
                     }
                     // The state is recorded after the announcement so the next poll compares
                     // against it and does not repeat the balloon tip.
