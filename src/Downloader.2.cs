@@ -148,7 +148,7 @@ namespace BRAROZO.Updates.Client {
 					percent = 100;
 				}
 				else {
-					percent = (int)((progress.BytesTransferred / progress.BytesTotal) * 100);
+					percent = (int)(((decimal)progress.BytesTransferred / progress.BytesTotal) * 100);
 					if (percent > 100)
 						percent = 100;
 					if (percent <0)
