@@ -63,8 +63,8 @@ namespace BRAROZO.Updates.Client
 							tempUpdates.AddFile(updateFile);
 							Log.LogEvent("Running download form");
 							DownloadForm frm = new DownloadForm(ref _config,ref tempUpdates);
-							Application.Run(frm);
-							if (updates.DownloadComplete == false)
+							frm.ShowDialog();
+							if (tempUpdates.DownloadComplete == false)
 								frm.Dispose();
 						}
 					}
