@@ -106,6 +106,7 @@ namespace BRAROZO.Updates.Client
             }
 
             result = UpdateNowForm.ShowDialog();
+            UpdateNowForm.Dispose();
 
             if (result == DialogResult.Cancel)
             {
@@ -251,6 +252,10 @@ namespace BRAROZO.Updates.Client
                     }
                     finally
                     {
+                        if (objUpdateService != null)
+                        {
+                            objUpdateService.Dispose();
+                        }
                         objUpdateService = null;
                     }
                 }

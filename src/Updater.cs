@@ -216,6 +216,9 @@ namespace BRAROZO.Updates.Client
                 }
 
                 result = dlg.ShowDialog();
+
+                // Release resources
+                dlg.Dispose();
             }
             else
             {
@@ -430,6 +433,7 @@ namespace BRAROZO.Updates.Client
                     }
                     finally
                     {
+                        if (ws != null) ws.Dispose();
                         ws = null;
                     }
                 }
