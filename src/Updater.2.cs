@@ -325,7 +325,7 @@ namespace BRAROZO.Updates.Client
 							file.Installed = Functions.ReadAttribute(fileNode, "isInstalled", "false") == "true";
 							file.ExitSuccessCodes = Functions.ReadAttribute(fileNode, "exitSuccessCodes", "");
 							file.ExitRestartCodes = Functions.ReadAttribute(fileNode, "exitRestartCodes", "");
-							file.DotNetInstaller = Convert.ToDecimal(Functions.ReadAttribute(fileNode, "dotNetInstaller", "0.0"));
+							file.DotNetInstaller = Convert.ToDecimal(Functions.ReadAttribute(fileNode, "dotNetInstaller", "0.0"), System.Globalization.CultureInfo.InvariantCulture);
 							updates.AddFile(file);
 						}
 						catch (Exception ex)

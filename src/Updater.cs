@@ -533,7 +533,7 @@ namespace BRAROZO.Updates.Client
                             updatefile.Installed = (Functions.ReadAttribute(updateFileNode, "isInstalled", "false") == "true");
                             updatefile.ExitSuccessCodes = Functions.ReadAttribute(updateFileNode, "exitSuccessCodes", "");
                             updatefile.ExitRestartCodes = Functions.ReadAttribute(updateFileNode, "exitRestartCodes", "");
-                            updatefile.DotNetInstaller = System.Convert.ToDecimal(Functions.ReadAttribute(updateFileNode, "dotNetInstaller", "0.0"));
+                            updatefile.DotNetInstaller = System.Convert.ToDecimal(Functions.ReadAttribute(updateFileNode, "dotNetInstaller", "0.0"), System.Globalization.CultureInfo.InvariantCulture);
 
                             updates.AddFile(updatefile);
                         }
