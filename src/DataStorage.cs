@@ -281,11 +281,12 @@ namespace BRAROZO.Updates.Client {
             }
         }
 
-        public void Delete() {
-            this.Delete(this._updateFile);
+        public bool Delete() {
+            return this.Delete(this._updateFile);
         }
 
-        public void Delete(string fileName) {
+        public bool Delete(string fileName) {
+            bool deleted = true;
             try {
                 fileName = fileName.Trim();
                 Log.LogEvent("Deleting update, Version: " + this.Version + ", File: " + fileName);
@@ -303,7 +304,7 @@ namespace BRAROZO.Updates.Client {
                     } else {
                         Log.LogEvent("No update found");
                     }
-                    this.Save(ref doc, fileName);
+                    deleted = this.Save(ref doc, fileName);
                     doc = null;
                 } else {
                     Log.LogError("File not found");
@@ -311,10 +312,12 @@ namespace BRAROZO.Updates.Client {
                 this.Clear();
             } catch (Exception ex) {
                 Log.LogError("Error deleting update, Exception: " + ex.Message);
+                deleted = false;
             }
+            return deleted;
         }
 
-        public void Save(ref System.Xml.XmlDocument updatesDocument, string fileName) {
+        public bool Save(ref System.Xml.XmlDocument updatesDocument, string fileName) {
             try {
                 Log.LogEvent("Saving update, File: " + fileName);
                 Log.LogDebug("Saving");
@@ -326,8 +329,10 @@ namespace BRAROZO.Updates.Client {
                 }
                 File.Move(fileName + ".new", fileName);
                 Log.LogEvent("Saved");
+                return true;
             } catch (Exception ex) {
                 Log.LogError("Error saving update, Exception: " + ex.Message);
+                return false;
             }
         }
 

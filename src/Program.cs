@@ -1231,9 +1231,7 @@ namespace BRAROZO.Updates.Client
             {
                 Log.LogEvent("Cancelling update, version: " + updates.Version.ToString());
                 CancelDownload(ref config, true);
-                updates.Delete();
-                // Delete only logs its errors: a record still there, e.g. in a locked file, failed
-                if (new UpdateCollection(ref config).Version == updates.Version)
+                if (!updates.Delete())
                 {
                     throw new Exception("the update record could not be deleted");
                 }

@@ -398,11 +398,11 @@ namespace BRAROZO.Updates.Client
 		#endregion
 
 		#region Delete
-		public void Delete()
+		public bool Delete()
 		{
-			this.Delete(_updateFile);
+			return this.Delete(_updateFile);
 		}
-		public void Delete(string fileName)
+		public bool Delete(string fileName)
 		{
 			XmlDocument doc	= new XmlDocument();
 			
@@ -426,10 +426,12 @@ namespace BRAROZO.Updates.Client
 				}
 				// Remove only this update from the list of updates
 				this.Clear();
+				return true;
 			}
 			catch (Exception e)
 			{
 				Log.LogError("Error deleting update version: " + _version + System.Environment.NewLine + e.Message);
+				return false;
 			}
 			finally
 			{
