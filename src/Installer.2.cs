@@ -321,7 +321,7 @@ namespace BRAROZO.Updates.Client
 					switch (file.Action) {
 						case "run":
 						case "runnocopy":
-							if (file.DotNetVersion != DotNetFunctions.DotNetVersion.None && DotNetFunctions.IsDotNetInstalled(file.DotNetVersion)) {
+							if (file.DotNetVersion != DotNetFunctions.DotNetVersion.NoDotNet && DotNetFunctions.IsDotNetInstalled(file.DotNetVersion)) {
 								Log.LogEvent(".Net " + DotNetFunctions.GetDotNetDescription(file.DotNetVersion) + " already installed");
 							} else if (file.Installed ) {
 								sourceFileName = Functions.ReplaceFolderWildcards(config.DownloadPath + file.DownloadFileName);

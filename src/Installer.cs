@@ -426,7 +426,7 @@ namespace BRAROZO.Updates.Client
                         case "run":
                         case "runnocopy":
                             //Is dot Net already installed
-                            if (((int)file.DotNetVersion != 0) && DotNetFunctions.IsDotNetInstalled(file.DotNetVersion))
+                            if ((file.DotNetVersion != DotNetFunctions.DotNetVersion.NoDotNet) && DotNetFunctions.IsDotNetInstalled(file.DotNetVersion))
                             {
                                 Log.LogEvent(".Net " + DotNetFunctions.GetDotNetDescription(file.DotNetVersion) + " already installed");
                             }
