@@ -38,8 +38,8 @@ namespace BRAROZO.Updates.Client {
         }
 
         public UpdateCollection(ref UpdateConfig config) {
-            string _updateFile = Functions.GetUpdateFile(ref config);
-            Load(ref config, _updateFile);
+            string updateFile = Functions.GetUpdateFile(ref config);
+            Load(ref config, updateFile);
         }
 
         public void Load(ref UpdateConfig config, string updateFile) {
