@@ -16,7 +16,7 @@ namespace BRAROZO.Updates.Client
             _downloadManager = new BitsManager(_config.ProductName);
 
             //Check for active jobs
-            int jobCount = _downloadManager.GetJobs(_config.ProductName, true).Count;
+            _downloadManager.GetJobs(_config.ProductName, true);
         }
 
         public Downloader(ref UpdateConfig config, ref UpdateCollection updates)
