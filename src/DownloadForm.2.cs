@@ -367,9 +367,9 @@ namespace BRAROZO.Updates.Client
                         lblInfo.Text = "Download complete";
                         prgDownload.Value = 100;
                         nfiStatus.Text = lblInfo.Text + Environment.NewLine + _downloader.GetTransferredMessage();
-                        Icon o = GetIcon(imlIcons.Images.Count - 2);
-                        nfiStatus.Icon = o;
-                        Icon = o;
+                        Icon icon = GetIcon(imlIcons.Images.Count - 2);
+                        nfiStatus.Icon = icon;
+                        Icon = icon;
                         FinishDownload();
                         break;
 
@@ -385,9 +385,9 @@ namespace BRAROZO.Updates.Client
                         lblInfo.Text = "Download paused... " + progress.ToString("##0") + "%";
                         prgDownload.Value = progress;
                         nfiStatus.Text = lblInfo.Text + Environment.NewLine + _downloader.GetTransferredMessage();
-                        o = GetIcon(GetProgressIcon(progress));
-                        nfiStatus.Icon = o;
-                        Icon = o;
+                        icon = GetIcon(GetProgressIcon(progress));
+                        nfiStatus.Icon = icon;
+                        Icon = icon;
                         break;
 
                     case JobState.Error:
@@ -397,9 +397,9 @@ namespace BRAROZO.Updates.Client
                         // throws. Longer messages are cut to 60 characters plus "...", which gives
                         // 63.
                         nfiStatus.Text = (lblInfo.Text.Length < 64 ? lblInfo.Text : lblInfo.Text.Substring(0,60) + "...");
-                        o = GetIcon(imlIcons.Images.Count - 1);
-                        nfiStatus.Icon = o;
-                        Icon = o;
+                        icon = GetIcon(imlIcons.Images.Count - 1);
+                        nfiStatus.Icon = icon;
+                        Icon = icon;
                         // Same as in FinishDownload: stop polling before the blocking NotifyForm
                         // dialog opens.
                         EnableTimer(false);
@@ -426,9 +426,9 @@ namespace BRAROZO.Updates.Client
                         lblInfo.Text = "Downloading... " + progress.ToString("##0") + "%";
                         prgDownload.Value = progress;
                         nfiStatus.Text = lblInfo.Text + Environment.NewLine + _downloader.GetTransferredMessage();
-                        o = GetIcon(GetProgressIcon(progress));
-                        nfiStatus.Icon = o;
-                        Icon = o;
+                        icon = GetIcon(GetProgressIcon(progress));
+                        nfiStatus.Icon = icon;
+                        Icon = icon;
                         break;
 
                         #endregion
