@@ -180,11 +180,11 @@ namespace BRAROZO.Updates.Client
                             Progress.Message = "Connecting to " + objUpdateService.Url;
                         }
 
-                        string latestVersion = config.Version;
+                        string currentVersion = config.Version;
                         if (config.IgnoreVersion != String.Empty)
                         {
                             Log.LogEvent("Ignoring version: " + config.IgnoreVersion);
-                            latestVersion = config.IgnoreVersion;
+                            currentVersion = config.IgnoreVersion;
                         }
 
                         // call update web service with details of the product whos
@@ -196,7 +196,7 @@ namespace BRAROZO.Updates.Client
                         try
                         {
                             // has version changed
-                            if (new Version(latestVersion) < new Version(remoteversion))
+                            if (new Version(currentVersion) < new Version(remoteversion))
                             {
                                 // request updates
                                 Log.LogEvent("Sending request to update service, Product: " + config.ProductName + ", Version: " + config.Version);
