@@ -32,33 +32,33 @@ namespace BRAROZO.Updates.Client
 		/// </summary>
 		public static string GetDotNetDescription(DotNetVersion dotNetVersion)
 		{
-			string dotNetVersion1 = null;
+			string description = null;
 			switch (dotNetVersion)
 			{
 				case DotNetVersion.DotNet_1_1:
-				dotNetVersion1 = ".NET 1.1";
+				description = ".NET 1.1";
 					break;
 				case DotNetVersion.DotNet_2_0:
-				dotNetVersion1 = ".NET 2.0";
+				description = ".NET 2.0";
 					break;
 				case DotNetVersion.DotNet_3_0:
-				dotNetVersion1 = ".NET 3.0";
+				description = ".NET 3.0";
 					break;
 				case DotNetVersion.DotNet_3_5:
-				dotNetVersion1 = ".NET 3.5";
+				description = ".NET 3.5";
 					break;
 				case DotNetVersion.DotNet_4_0:
-					dotNetVersion1 = ".NET 4.0";
+					description = ".NET 4.0";
 					break;
 				case DotNetVersion.DotNet_4_5:
-					dotNetVersion1 = ".NET 4.5";
+					description = ".NET 4.5";
 					break;
 				default:
-				dotNetVersion1 = ".NET ?.?";
+				description = ".NET ?.?";
 					break;
 			}
 			
-			return dotNetVersion1;
+			return description;
 		}
 		
 		/// <summary>
