@@ -555,8 +555,8 @@ namespace BRAROZO.Updates.Client
             CenterToScreen();
             // Centres on the primary screen. For example, a 1080-pixel-high screen and a
             // 114-pixel-high form give Top = 540 - 57 = 483.
-            Top = System.Convert.ToInt32((System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height / 2) - (this.Height / 2));
-            Left = System.Convert.ToInt32((System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width / 2) - (this.Width / 2));
+            Top = (System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height / 2) - (this.Height / 2);
+            Left = (System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width / 2) - (this.Width / 2);
         }
         #endregion
 

@@ -668,8 +668,8 @@ namespace BRAROZO.Updates.Client
             // This replaces CenterToScreen's placement with the centre of the primary screen's
             // full bounds. For example, a 1080-pixel-high screen and a 114-pixel-high form give
             // Top = 540 - 57 = 483.
-            this.Top = Convert.ToInt32((System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height / 2) - (this.Height / 2));
-            this.Left = Convert.ToInt32((System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width / 2) - (this.Width / 2));
+            this.Top = (System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height / 2) - (this.Height / 2);
+            this.Left = (System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width / 2) - (this.Width / 2);
         }
 
         /// <summary>

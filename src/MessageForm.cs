@@ -136,7 +136,7 @@ namespace BRAROZO.Updates.Client
                     newWidth += btnCancel.Width;
                 }
 
-                leftPos = Convert.ToInt32((this.Width - newWidth) / 2);
+                leftPos = (this.Width - newWidth) / 2;
 
                 if (btnYes.Visible)
                 {
@@ -221,8 +221,8 @@ namespace BRAROZO.Updates.Client
 
         private void CentraliseWindow()
         {
-            this.Top = Convert.ToInt32((System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height/2) - (this.Height/2));
-            this.Left = Convert.ToInt32((System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width/2) - (this.Width/2));
+            this.Top = (System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height/2) - (this.Height/2);
+            this.Left = (System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width/2) - (this.Width/2);
         }
     }
 }

@@ -351,8 +351,8 @@ namespace BRAROZO.Updates.Client
         /// </summary>
         private void CentraliseWindow()
         {
-            this.Top = Convert.ToInt32(Screen.PrimaryScreen.Bounds.Height / 2 - this.Height/2);
-            this.Left = Convert.ToInt32(Screen.PrimaryScreen.Bounds.Width / 2 - this.Width/2);
+            this.Top = Screen.PrimaryScreen.Bounds.Height / 2 - this.Height/2;
+            this.Left = Screen.PrimaryScreen.Bounds.Width / 2 - this.Width/2;
         }
 
 		private void btnHelp_Click(object sender, EventArgs e)
